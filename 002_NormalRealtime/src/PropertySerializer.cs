@@ -36,25 +36,25 @@ namespace Normal.Realtime {
             stream.FinishProperty();
         }
 
-        private static Serialization.WireType FindWireType(ISerializer serializer) {
+        private static Normal.Realtime.Serialization.Serialization.WireType FindWireType(ISerializer serializer) {
             Type type = typeof(T);
             
             // Built-in types have built-in wire types
-            if (type == typeof(bool)) { return Serialization.WireType.Varint; }
-            if (type == typeof(byte)) { return Serialization.WireType.Varint; }
-            if (type == typeof(sbyte)) { return Serialization.WireType.Varint; }
-            if (type == typeof(ushort)) { return Serialization.WireType.Varint; }
-            if (type == typeof(short)) { return Serialization.WireType.Varint; }
-            if (type == typeof(uint)) { return Serialization.WireType.Varint; }
-            if (type == typeof(int)) { return Serialization.WireType.Varint; }
-            if (type == typeof(ulong)) { return Serialization.WireType.Varint; }
-            if (type == typeof(long)) { return Serialization.WireType.Varint; }
-            if (type == typeof(float)) { return Serialization.WireType.Float; }
-            if (type == typeof(double)) { return Serialization.WireType.Double; }
+            if (type == typeof(bool)) { return Normal.Realtime.Serialization.Serialization.WireType.Varint; }
+            if (type == typeof(byte)) { return Normal.Realtime.Serialization.Serialization.WireType.Varint; }
+            if (type == typeof(sbyte)) { return Normal.Realtime.Serialization.Serialization.WireType.Varint; }
+            if (type == typeof(ushort)) { return Normal.Realtime.Serialization.Serialization.WireType.Varint; }
+            if (type == typeof(short)) { return Normal.Realtime.Serialization.Serialization.WireType.Varint; }
+            if (type == typeof(uint)) { return Normal.Realtime.Serialization.Serialization.WireType.Varint; }
+            if (type == typeof(int)) { return Normal.Realtime.Serialization.Serialization.WireType.Varint; }
+            if (type == typeof(ulong)) { return Normal.Realtime.Serialization.Serialization.WireType.Varint; }
+            if (type == typeof(long)) { return Normal.Realtime.Serialization.Serialization.WireType.Varint; }
+            if (type == typeof(float)) { return Normal.Realtime.Serialization.Serialization.WireType.Float; }
+            if (type == typeof(double)) { return Normal.Realtime.Serialization.Serialization.WireType.Double; }
             
             // Models and Collections don't need custom serializers, so we can always find the wire type
-            if (typeof(ICollection).IsAssignableFrom(type)) { return Serialization.WireType.Collection; }
-            if (typeof(IModel).IsAssignableFrom(type)) { return Serialization.WireType.Model; }
+            if (typeof(ICollection).IsAssignableFrom(type)) { return Normal.Realtime.Serialization.Serialization.WireType.Collection; }
+            if (typeof(IModel).IsAssignableFrom(type)) { return Normal.Realtime.Serialization.Serialization.WireType.Model; }
             
             // Custom serializer, possibly with custom wire types
             return GetCustomWireType(serializer);
@@ -63,10 +63,10 @@ namespace Normal.Realtime {
         /// <summary>
         /// Only attributes declared on the serializer's own type are checked, not inherited ones.
         /// </summary>
-        private static Serialization.WireType GetCustomWireType(ISerializer serializer) {
-            // Return the value from the custom attribute, if present, otherwise default to Serialization.WireType.LengthDelimited
+        private static Normal.Realtime.Serialization.Serialization.WireType GetCustomWireType(ISerializer serializer) {
+            // Return the value from the custom attribute, if present, otherwise default to Normal.Realtime.Serialization.Serialization.WireType.LengthDelimited
             var attributes = serializer.GetType().GetCustomAttributes(typeof(RealtimeWireTypeAttribute), false);
-            return attributes.Length > 0 ? ((RealtimeWireTypeAttribute) attributes[0]).type : Serialization.WireType.LengthDelimited;
+            return attributes.Length > 0 ? ((RealtimeWireTypeAttribute) attributes[0]).type : Normal.Realtime.Serialization.Serialization.WireType.LengthDelimited;
         }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using Normal.Realtime.Dependencies.ZeroFormatter.Internal;
 
 namespace Normal.Realtime.Serialization
 {

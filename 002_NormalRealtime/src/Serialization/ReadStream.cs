@@ -2,6 +2,7 @@ using System;
 using UnityEngine;
 
 namespace Normal.Realtime.Serialization {
+	using static Serialization;
 
 	// Decodes properties from an underlying wire format.
 	//

@@ -61,7 +61,7 @@ namespace Normal.Realtime.Serialization {
 				_cache.IterateThroughCacheOldestFirst((ArrayUpdate entry) => {
 					count += entry.updates.Count;
 					return false;
-				}, deltaUpdatesOnly:false);
+				}, inflightOnly: false);
 				return count;
 			}
 		}
@@ -76,7 +76,7 @@ namespace Normal.Realtime.Serialization {
 			_cache.IterateThroughCacheOldestFirst((ArrayUpdate entry) => {
 				clone.AddRange(entry.updates);
 				return false;
-			}, deltaUpdatesOnly: false);
+			}, inflightOnly: false);
 
 			foreach (var item in clone) {
 				yield return item;
@@ -109,7 +109,7 @@ namespace Normal.Realtime.Serialization {
 
 					index -= updates.Count;
 					return false;
-				}, deltaUpdatesOnly: false);
+				}, inflightOnly: false);
 
 				if (!didFindValue) {
 					throw new IndexOutOfRangeException();
@@ -129,7 +129,7 @@ namespace Normal.Realtime.Serialization {
 						_storage.Add(value);
 					}
 					return false;
-				}, deltaUpdatesOnly:false);
+				}, inflightOnly: false);
 				_cache.Clear();
 
 				uint index = 0;

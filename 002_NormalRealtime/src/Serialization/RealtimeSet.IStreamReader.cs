@@ -52,7 +52,7 @@ namespace Normal.Realtime.Serialization
                             }
 
                             // Read the collection changes from the buffer
-                            stream.ReadModel(update, context, makeFieldReliable:true);
+                            stream.ReadModel(update, context, didForceWriteFullModel: true);
                             foreach (var collectionUpdate in update.updates)
                             {
                                 if (collectionUpdate.operation == SetUpdate.Update.Operation.Add) {

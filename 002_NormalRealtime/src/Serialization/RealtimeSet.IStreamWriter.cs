@@ -65,7 +65,7 @@ namespace Normal.Realtime.Serialization
                     {
                         // Set operations go only on the reliable channel and are marked reliable,
                         // because a lost add or remove would desync the set.
-                        length += WriteStream.WriteModelLength((uint)Properties.SetUpdate, collectionDelta, context, makeFieldReliable:true);
+                        length += WriteStream.WriteModelLength((uint)Properties.SetUpdate, collectionDelta, context, forceWriteFullModel: true);
                     }
                 }
 
@@ -110,7 +110,7 @@ namespace Normal.Realtime.Serialization
                         // entries properly from the local cache to an in-flight cache entry. This is necessary
                         // as short circuit logic would otherwise accidentally duplicate a local cache entry.
                         collectionDelta = _cache.PushLocalCacheToInflight(context.updateID);
-                        stream.WriteModel((uint)Properties.SetUpdate, collectionDelta, context, makeFieldReliable:true);
+                        stream.WriteModel((uint)Properties.SetUpdate, collectionDelta, context, forceWriteFullModel: true);
                     }
                 }
 

@@ -3,6 +3,7 @@ using System.IO;
 
 namespace Normal.Realtime.Serialization
 {
+    using static Serialization;
     /// <summary>
     /// Derives from IOException, so callers that catch I/O failures catch these as well.
     /// </summary>
