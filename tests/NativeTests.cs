@@ -10,6 +10,8 @@ using Xunit;
 
 /// <summary>
 /// The library's rooms, matcher requests and media against the server stand-in on 127.0.0.1 (a free port per test).
+/// Each test first runs a frame: that installs the engine's main-thread context in place of xunit's, so the
+/// library's awaits (and MatcherManager's async void) continue in the frames the test runs.
 /// </summary>
 public sealed class NativeTests : IDisposable
 {
@@ -17,13 +19,13 @@ public sealed class NativeTests : IDisposable
     string URL => "ws://127.0.0.1:" + _server.Port;
     Room.ConnectOptions Options => new Room.ConnectOptions { appKey = "key", matcherURL = URL };
 
-    public NativeTests()
+    public NativeTests() => Engine.Reset();
+
+    public void Dispose()
     {
         Engine.Reset();
-        Engine.Step(0); // installs the main-thread context the library's awaits continue on
+        _server.Dispose();
     }
-
-    public void Dispose() => _server.Dispose();
 
     /// <summary>Runs frames, calling tick after each, until done (at most 10 s).</summary>
     static void Pump(Func<bool> done, Action tick = null)
@@ -45,6 +47,7 @@ public sealed class NativeTests : IDisposable
     [Fact]
     public void DatastoreRoomConnectsThroughPingClustersAndGetsReady()
     {
+        Engine.Step(0);
         using var room = new DatastoreRoom();
         var states = new List<DatastoreRoom.State>();
         room.stateChanged += (_, previous, state) => states.Add(state);
@@ -59,19 +62,21 @@ public sealed class NativeTests : IDisposable
     [Fact]
     public void BadRoomNameOrMatcherURLEndsInError()
     {
+        Engine.Step(0);
         foreach (var (name, url, message) in new[] { ("", URL, "Room name"), ("lobby", "", "Matcher URL"), (" ", URL, "Invalid room name") })
         {
             using var room = new DatastoreRoom();
             var connect = room.Connect(name, new Room.ConnectOptions { appKey = "key", matcherURL = url });
             Pump(() => connect.IsCompleted);
             Assert.Equal(DatastoreRoom.State.Error, room.state);
-            Assert.Contains(message, connect.Exception.GetBaseException().Message); // " ": the matcher's error reply
+            Assert.Contains(message, connect.Exception.InnerException.GetBaseException().Message); // " ": the matcher's error reply
         }
     }
 
     [Fact]
     public void RPCReachesBothRoomsWithTheSenderID()
     {
+        Engine.Step(0);
         using DatastoreRoom a = new DatastoreRoom(), b = new DatastoreRoom();
         var received = new List<(DatastoreRoom, int, byte, bool)>();
         a.rpcMessageReceived += (room, sender, data, reliable) => received.Add((room, sender, data.Single(), reliable));
@@ -101,6 +106,7 @@ public sealed class NativeTests : IDisposable
     [Fact]
     public void MicrophoneProducerShowsAsConsumerOnTheOtherClientAndCloses()
     {
+        Engine.Step(0);
         var (a, b, producer, tick) = MediaPair();
         Pump(() => b.consumers.Count == 1, tick);
         Assert.Empty(a.consumers);
@@ -114,6 +120,7 @@ public sealed class NativeTests : IDisposable
     [Fact]
     public void MuteIsSetAndRead()
     {
+        Engine.Step(0);
         var (a, b, producer, tick) = MediaPair();
         Pump(() => b.consumers.Count == 1, tick);
         var consumer = b.consumers.Values.Single();
@@ -131,6 +138,7 @@ public sealed class NativeTests : IDisposable
     [Fact]
     public void DeviceListsHoldTheStandInPair()
     {
+        Engine.Step(0);
         var input = Await(AudioInputDevice.GetAudioInputDevices()).Single();
         var output = Await(AudioOutputDevice.GetAudioOutputDevices()).Single();
         Assert.Equal(4, new[] { input.label, input.deviceID, output.label, output.deviceID }.Where(s => !string.IsNullOrEmpty(s)).Distinct().Count());
@@ -139,6 +147,7 @@ public sealed class NativeTests : IDisposable
     [Fact]
     public void AThirdPingClustersReplyFailsTheRequest()
     {
+        Engine.Step(0);
         _server.AlwaysPingClusters = true;
         var request = MatcherRequests.RequestRoomAndCreateDatastoreClient("key", "lobby", URL, null, CancellationToken.None);
         Pump(() => request.IsCompleted);
@@ -149,6 +158,7 @@ public sealed class NativeTests : IDisposable
     [Fact]
     public void MatcherManagerSharesOneMatcherPerURLUntilTheLastRelease()
     {
+        Engine.Step(0);
         var matcher = MatcherManager.ReserveMatcher(URL);
         var other = MatcherManager.ReserveMatcher(URL + "/");
         Assert.NotSame(matcher, other);

@@ -122,17 +122,9 @@ namespace Normal.Realtime
         {
             var model = new RealtimeViewModel();
             _root.sceneViews.Add(sceneViewID, model, false);
-            Bind(view, model);
-
-            if (_unboundSceneViewData.TryGetValue(sceneViewID, out var data))
-            {
-                _unboundSceneViewData.Remove(sceneViewID);
-                var context = new StreamContext(_dispatcher, _inflightUpdateNotifier, false, true, 0, roomTime);
-                foreach (var buffer in data)
-                {
-                    new ReadStream(buffer).DeserializeModel(model, context);
-                }
-            }
+            _unboundSceneViewData.Remove(sceneViewID, out var data);
+            var context = new StreamContext(_dispatcher, _inflightUpdateNotifier, false, true, 0, roomTime);
+            Bind(view, model, () => data?.ForEach(buffer => new ReadStream(buffer).DeserializeModel(model, context)));
         }
 
         /// <summary>
@@ -168,15 +160,16 @@ namespace Normal.Realtime
             return view;
         }
 
-        void Bind(RealtimeView view, RealtimeViewModel model)
+        void Bind(RealtimeView view, RealtimeViewModel model, Action readModel = null)
         {
             _boundViews.Add(view);
-            view.Bind(model, _room?.realtime);
+            view.Bind(model, _room?.realtime, readModel);
         }
 
         /// <summary>
         /// A prefab view made by another client: its prefab name is read first, the prefab is
-        /// instantiated and bound, then the whole view is read into the models of its components.
+        /// instantiated, then the whole view is read into the models of its components before the
+        /// components take them.
         /// </summary>
         void ReadNewPrefabView(uint viewID, ReadBuffer buffer, StreamContext context)
         {
@@ -185,9 +178,7 @@ namespace Normal.Realtime
 
             var view = InstantiatePrefabView(model.prefabName);
             _root.prefabViews.Add(viewID, model, false);
-            Bind(view, model);
-
-            new ReadStream(buffer).DeserializeModel(model, context);
+            Bind(view, model, () => new ReadStream(buffer).DeserializeModel(model, context));
         }
 
         void KeepUnboundSceneViewData(uint sceneViewID, ReadBuffer buffer, StreamContext context)

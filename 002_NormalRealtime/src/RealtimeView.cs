@@ -41,9 +41,10 @@ namespace Normal.Realtime
         internal bool IsSceneViewOf(Realtime realtime) => _sceneViewID != 0 && (_realtime == null || _realtime == realtime);
 
         /// <summary>
-        /// Each component creates its model, which is handed to it with this view.
+        /// Each component creates its model, which is handed to it with this view. readModel fills
+        /// the new models with data already received, so components see them as remote models.
         /// </summary>
-        internal void Bind(RealtimeViewModel viewModel, Realtime realtime)
+        internal void Bind(RealtimeViewModel viewModel, Realtime realtime, System.Action readModel = null)
         {
             _realtime = realtime;
             model = viewModel;
@@ -55,6 +56,7 @@ namespace Normal.Realtime
                 models.Add(componentID, componentMap[componentID].CreateModel());
             }
             viewModel.SetComponents(new ImmutableModelCollection(models));
+            readModel?.Invoke();
 
             foreach (var componentID in componentMap.componentIDs)
             {

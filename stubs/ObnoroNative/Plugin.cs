@@ -20,7 +20,7 @@ namespace Normal.Realtime.Native
     internal static class Plugin
     {
         // Frame ops, as in ObnoroServer/Server.cs.
-        internal const byte OpMatch = 1, OpJoin = 2, OpJoined = 3, OpPersistence = 4, OpRPC = 5, OpProduce = 6,
+        const byte OpMatch = 1, OpJoin = 2, OpJoined = 3, OpPersistence = 4, OpRPC = 5, OpProduce = 6,
             OpCloseProducer = 7, OpTaskDone = 8, OpConsumerCreated = 9, OpConsumerClosed = 10, OpError = 11;
 
         static IntPtr Alloc(object o) => GCHandle.ToIntPtr(GCHandle.Alloc(o));
