@@ -23,7 +23,6 @@ namespace Normal.Realtime
         /// The prefab name is sent in full-model writes only; it never changes.
         /// </summary>
         public string prefabName => _prefabName;
-        public ImmutableModelCollection components => _components;
 
         public RealtimeViewModel() : base(new MetaModel(), null)
         {

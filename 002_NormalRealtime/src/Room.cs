@@ -47,16 +47,11 @@ namespace Normal.Realtime
 
         readonly DatastoreRoom _datastoreRoom = new DatastoreRoom();
 
-        public DatastoreRoom.State connectionState => _datastoreRoom.state;
         public bool connecting => _datastoreRoom.connecting;
         public bool connected => _datastoreRoom.connected;
         public int clientID => _datastoreRoom.clientID;
         public double time => _datastoreRoom.time;
-        public double datastoreFrameDuration
-        {
-            get => _datastoreRoom.datastoreFrameDuration;
-            set => _datastoreRoom.datastoreFrameDuration = value;
-        }
+        public double datastoreFrameDuration => _datastoreRoom.datastoreFrameDuration;
 
         public Datastore datastore => _datastoreRoom.datastore;
 
