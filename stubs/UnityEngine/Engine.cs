@@ -6,8 +6,7 @@
 //                                         async continuations posted to the main-thread SynchronizationContext;
 //                                         Starts of new objects; Update; coroutines (null, WaitForSeconds, nested);
 //                                         end of frame: Destroy, pending LoadSceneAsync, Input key edges.
-//                                         Installs Engine.MainThreadContext on the calling thread.
-//   Engine.Steps(int frames, float dt)    Step repeated.
+//                                         Installs the main-thread SynchronizationContext on the calling thread.
 //   Engine.Reset()                        destroys the scene (OnDisable/OnDestroy run), then forgets everything:
 //                                         objects, assets, Resources, scene registrations, coroutines, queued async
 //                                         continuations, Input, Time (fixedDeltaTime back to 0.02), Cursor, ErrorCount.
@@ -49,12 +48,10 @@ namespace UnityEngine
         internal static bool inFixedStep;
         private static MainThreadSyncContext context = new MainThreadSyncContext();
 
-        public static SynchronizationContext MainThreadContext => context;
         public static int ErrorCount => errorCount;
         internal static void CountError() => Interlocked.Increment(ref errorCount);
 
         // ---------- frame loop ----------
-        public static void Steps(int frames, float deltaTime) { for (int i = 0; i < frames; i++) Step(deltaTime); }
 
         public static void Step(float deltaTime)
         {

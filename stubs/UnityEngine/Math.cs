@@ -222,7 +222,6 @@ namespace UnityEngine
         public float r, g, b, a;
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color clear => new Color(0, 0, 0, 0);
-        public static Color white => new Color(1, 1, 1);
         public static bool operator ==(Color x, Color y) => x.r == y.r && x.g == y.g && x.b == y.b && x.a == y.a;
         public static bool operator !=(Color x, Color y) => !(x == y);
         public override bool Equals(object o) => o is Color c && this == c;
@@ -267,7 +266,6 @@ namespace UnityEngine
     {
         private static System.Random _rng = new System.Random();
         private static readonly object _lock = new object();
-        public static void InitState(int seed) { lock (_lock) _rng = new System.Random(seed); }
         /// <summary>Between 0 and 1, both inclusive.</summary>
         public static float value { get { lock (_lock) return (float)(_rng.Next(0, 16777217) / 16777216.0); } }
         /// <summary>Between min and max, both inclusive.</summary>

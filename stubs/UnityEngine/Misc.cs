@@ -36,7 +36,6 @@ namespace UnityEngine
 
         /// <summary>Inside FixedUpdate this is the fixed time, as in Unity.</summary>
         public static float time => (float)(Engine.inFixedStep ? fixedTimeD : timeD);
-        public static float fixedTime => (float)fixedTimeD;
         /// <summary>Inside FixedUpdate this is fixedDeltaTime, as in Unity.</summary>
         public static float deltaTime => Engine.inFixedStep ? _fixedDeltaTime : _deltaTime;
         public static float fixedDeltaTime
@@ -92,7 +91,6 @@ namespace UnityEngine
                 return 0f;
             }
         }
-        public static bool GetKey(KeyCode key) { lock (sync) return held.Contains(key); }
         public static bool GetKeyDown(KeyCode key) { lock (sync) return down.Contains(key); }
         public static bool GetKeyUp(KeyCode key) { lock (sync) return up.Contains(key); }
 
@@ -148,13 +146,11 @@ namespace UnityEngine
     {
         private volatile bool _done;
         private volatile int _time = -1;
-        public string ip { get; }
         public bool isDone => _done;
         public int time => _time;
 
         public Ping(string address)
         {
-            ip = address;
             string host = address ?? "";
             if (host.Count(c => c == ':') == 1) host = host.Substring(0, host.IndexOf(':'));
             if (host == "localhost" || (IPAddress.TryParse(host, out var a) && IPAddress.IsLoopback(a))) { _time = 1; _done = true; return; }

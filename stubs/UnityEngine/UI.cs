@@ -8,8 +8,6 @@ namespace UnityEngine.Events
     {
         private readonly List<Action> _listeners = new List<Action>();
         public void AddListener(Action call) { if (call != null) _listeners.Add(call); }
-        public void RemoveListener(Action call) => _listeners.Remove(call);
-        public void RemoveAllListeners() => _listeners.Clear();
         public void Invoke()
         {
             foreach (var l in _listeners.ToArray())
