@@ -80,6 +80,7 @@ namespace Normal.Realtime
     /// </summary>
     public delegate T TimelineExtrapolator<T>(TimelineEntry<T> frame, double time) where T : struct;
     public delegate T TimelineInterpolator<T>(TimelineEntry<T> a, TimelineEntry<T> b, float t) where T : struct;
+
     /// <summary>
     /// Connects the scene to a room. It creates the Room, ticks it every frame, binds the scene's
     /// RealtimeViews once the room is ready and then raises didConnectToRoom.
