@@ -66,22 +66,7 @@ namespace Normal.Realtime.Native
 
             public void Send(params object[] fields)
             {
-                var buffer = new MemoryStream();
-                var writer = new BinaryWriter(buffer);
-                writer.Write(0);
-                foreach (var field in fields)
-                {
-                    switch (field)
-                    {
-                        case byte b: writer.Write(b); break;
-                        case bool b: writer.Write(b); break;
-                        case int i: writer.Write(i); break;
-                        case byte[] bytes: writer.Write(bytes.Length); writer.Write(bytes); break;
-                        default: writer.Write((string)field ?? ""); break;
-                    }
-                }
-                var frame = buffer.ToArray();
-                BitConverter.TryWriteBytes(frame, frame.Length - 4);
+                var frame = ObnoroStandIn.Frame.Encode(fields);
                 lock (_unsent)
                 {
                     try

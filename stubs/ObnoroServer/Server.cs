@@ -58,23 +58,7 @@ namespace ObnoroServer
 
             public void Send(params object[] fields)
             {
-                var buffer = new MemoryStream();
-                var writer = new BinaryWriter(buffer);
-                writer.Write(0);
-                foreach (var field in fields)
-                {
-                    switch (field)
-                    {
-                        case byte b: writer.Write(b); break;
-                        case bool b: writer.Write(b); break;
-                        case int i: writer.Write(i); break;
-                        case double d: writer.Write(d); break;
-                        case byte[] bytes: writer.Write(bytes.Length); writer.Write(bytes); break;
-                        default: writer.Write((string)field ?? ""); break;
-                    }
-                }
-                var frame = buffer.ToArray();
-                BitConverter.TryWriteBytes(frame, frame.Length - 4);
+                var frame = ObnoroStandIn.Frame.Encode(fields);
                 try { tcp.GetStream().Write(frame); }
                 catch (Exception) { } // The reading side ends the peer.
             }
