@@ -91,6 +91,26 @@ public sealed class NativeTests : IDisposable
         Assert.Contains((b, b.clientID, (byte)7, true), received);
     }
 
+    [Fact]
+    public void AudioStreamOfOneClientIsFoundByTheOtherUntilItLeaves()
+    {
+        Engine.Step(0);
+        using DatastoreRoom a = new DatastoreRoom(), b = new DatastoreRoom();
+        a.Connect("audio", Options);
+        b.Connect("audio", Options);
+        Action tick = () => { a.Tick(0.02); b.Tick(0.02); };
+        Pump(() => a.connected && b.connected, tick);
+        var input = a.CreateAudioInputStream(true, 48000, 1);
+        Assert.Equal(a.clientID, input.clientID);
+        Pump(() => b.GetAudioOutputStream(a.clientID, input.streamID) != null, tick);
+        var output = b.GetAudioOutputStream(a.clientID, input.streamID);
+        Assert.Equal((a.clientID, input.streamID), (output.clientID, output.streamID));
+        Assert.Null(b.GetAudioOutputStream(a.clientID, input.streamID + 1));
+        int clientID = a.clientID;
+        a.Disconnect();
+        Pump(() => b.GetAudioOutputStream(clientID, input.streamID) == null, tick);
+    }
+
     /// <summary>Connects two media rooms and makes a microphone producer in the first.</summary>
     (MediaRoom a, MediaRoom b, AudioProducer producer, Action tick) MediaPair()
     {

@@ -5,7 +5,8 @@
 // ("obnoro://127.0.0.1:PORT/ROOMID"). Frames are [int32 length][op byte][fields] as ObnoroServer/Server.cs reads them.
 // Background threads only read sockets and queue frames; MatcherTick, ClientReceiveIncomingMessages and
 // MediaClientProcessIncomingMessages drain the queues on the caller's (main) thread. Handles are GCHandles; task
-// handles complete (WrapTask) when the server has answered. Audio hardware is a stand-in device pair, levels are 0.
+// handles complete (WrapTask) when the server has answered. Audio hardware is a stand-in device pair, levels are 0;
+// a client's audio streams are only announced through the room server (no samples travel).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -21,7 +22,8 @@ namespace Normal.Realtime.Native
     {
         // Frame ops, as in ObnoroServer/Server.cs.
         const byte OpMatch = 1, OpJoin = 2, OpJoined = 3, OpPersistence = 4, OpRPC = 5, OpProduce = 6,
-            OpCloseProducer = 7, OpTaskDone = 8, OpConsumerCreated = 9, OpConsumerClosed = 10, OpError = 11;
+            OpCloseProducer = 7, OpTaskDone = 8, OpConsumerCreated = 9, OpConsumerClosed = 10, OpError = 11,
+            OpAudioStreamOpened = 12, OpAudioStreamClosed = 13;
 
         static IntPtr Alloc(object o) => GCHandle.ToIntPtr(GCHandle.Alloc(o));
         static T Get<T>(IntPtr handle) => (T)GCHandle.FromIntPtr(handle).Target;
@@ -250,6 +252,7 @@ namespace Normal.Realtime.Native
             public readonly Stopwatch sinceJoin = new Stopwatch();
             public readonly Queue<(int type, int sender, bool reliable, byte[] data)> messages = new Queue<(int, int, bool, byte[])>();
             public (int type, int sender, bool reliable, byte[] data) current;
+            public readonly HashSet<(int clientID, int streamID)> audioStreams = new HashSet<(int, int)>();
         }
 
         public static IntPtr ClientCreate() => Alloc(new NativeClient());
@@ -278,6 +281,7 @@ namespace Normal.Realtime.Native
             var c = Get<NativeClient>(client);
             c.link?.Close();
             c.link = null;
+            c.audioStreams.Clear();
             c.state = Client.ClientState.Disconnected;
         }
 
@@ -300,6 +304,7 @@ namespace Normal.Realtime.Native
                 {
                     c.state = c.link.error != null || c.state == Client.ClientState.Connecting ? Client.ClientState.Failed : Client.ClientState.Closed;
                     c.link = null;
+                    c.audioStreams.Clear();
                     break;
                 }
                 byte op = frame.ReadByte();
@@ -316,6 +321,12 @@ namespace Normal.Realtime.Native
                     int sender = frame.ReadInt32();
                     bool reliable = frame.ReadBoolean();
                     c.messages.Enqueue((op == OpPersistence ? 0 : 1, sender, reliable, frame.ReadBytes(frame.ReadInt32())));
+                }
+                else if (op == OpAudioStreamOpened || op == OpAudioStreamClosed)
+                {
+                    var stream = (frame.ReadInt32(), frame.ReadInt32());
+                    if (op == OpAudioStreamOpened) c.audioStreams.Add(stream);
+                    else c.audioStreams.Remove(stream);
                 }
                 else if (op == OpError)
                 {
@@ -360,10 +371,16 @@ namespace Normal.Realtime.Native
             return true;
         }
 
-        /// <summary>Audio is not carried by the stand-in: streams get an ID and no remote stream ever exists.</summary>
-        public static int ClientCreateAudioInputStream(IntPtr client, bool voice, int sampleRate, int channels) => ++Get<NativeClient>(client).streamCount;
+        /// <summary>Audio samples are not carried by the stand-in: a stream gets an ID, and the room server tells the room's other clients of it.</summary>
+        public static int ClientCreateAudioInputStream(IntPtr client, bool voice, int sampleRate, int channels)
+        {
+            var c = Get<NativeClient>(client);
+            if (c.state == Client.ClientState.Connected) c.link.Send(OpAudioStreamOpened, c.streamCount + 1);
+            return ++c.streamCount;
+        }
 
-        public static bool ClientHasAudioOutputStream(IntPtr client, int clientID, int streamID) => false;
+        /// <summary>True for a stream another client of the room opened and has not dropped.</summary>
+        public static bool ClientHasAudioOutputStream(IntPtr client, int clientID, int streamID) => Get<NativeClient>(client).audioStreams.Contains((clientID, streamID));
         #endregion
 
         #region MediaClient

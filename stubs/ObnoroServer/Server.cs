@@ -5,7 +5,8 @@
 // type, an empty app key or an empty room name gets an error reply.
 // Room: client IDs 0,1,2.. in join order; the room clock counts seconds since the room was made; RPC messages go to
 // every client of the room, the sender included; persistence frames merge into the room's PersistenceTree and go
-// to every client (reliable) or to the others (unreliable); a joining client first gets the full state.
+// to every client (reliable) or to the others (unreliable); a joining client first gets the full state. An audio
+// stream a client opens is announced to the room's other clients and to those that join later, until its client leaves.
 // Media room: a producer is announced to the room's other clients as a consumer; closing the producer, or its
 // client leaving, closes those consumers. Rooms live as long as the server.
 using System;
@@ -22,7 +23,8 @@ namespace ObnoroServer
     {
         // Frame ops, as in Plugin.cs.
         const byte OpMatch = 1, OpJoin = 2, OpJoined = 3, OpPersistence = 4, OpRPC = 5, OpProduce = 6,
-            OpCloseProducer = 7, OpTaskDone = 8, OpConsumerCreated = 9, OpConsumerClosed = 10, OpError = 11;
+            OpCloseProducer = 7, OpTaskDone = 8, OpConsumerCreated = 9, OpConsumerClosed = 10, OpError = 11,
+            OpAudioStreamOpened = 12, OpAudioStreamClosed = 13;
 
         /// <summary>The port listened on (the free one picked when Start got 0). The matcher URL is ws://127.0.0.1:Port.</summary>
         public int Port { get; }
@@ -41,6 +43,7 @@ namespace ObnoroServer
             public readonly List<Peer> peers = new List<Peer>();
             public readonly PersistenceTree tree = new PersistenceTree();
             public readonly List<Producer> producers = new List<Producer>();
+            public readonly List<(Peer peer, int streamID)> audioStreams = new List<(Peer, int)>();
         }
 
         sealed class Producer
@@ -162,6 +165,14 @@ namespace ObnoroServer
                     foreach (var other in room.peers) other.Send(OpRPC, peer.clientID, reliable, data);
                     break;
                 }
+                case OpAudioStreamOpened:
+                {
+                    int streamID = frame.ReadInt32();
+                    if (room == null) break;
+                    room.audioStreams.Add((peer, streamID));
+                    foreach (var other in room.peers) if (other != peer) other.Send(OpAudioStreamOpened, peer.clientID, streamID);
+                    break;
+                }
                 case OpProduce:
                 {
                     int task = frame.ReadInt32();
@@ -228,6 +239,7 @@ namespace ObnoroServer
             peer.Send(OpJoined, peer.clientID, room.clock.Elapsed.TotalSeconds);
             if (room.media) foreach (var producer in room.producers) Consume(producer, peer);
             else peer.Send(OpPersistence, -1, true, room.tree.FullState());
+            foreach (var (owner, streamID) in room.audioStreams) peer.Send(OpAudioStreamOpened, owner.clientID, streamID);
             room.peers.Add(peer);
             Console.WriteLine($"ObnoroServer: room {room.id}: client {peer.clientID} joined.");
         }
@@ -239,6 +251,9 @@ namespace ObnoroServer
             if (room == null || !room.peers.Remove(peer)) return;
             foreach (var producer in room.producers.FindAll(p => p.owner == peer)) Close(producer);
             foreach (var producer in room.producers) producer.consumers.RemoveAll(c => c.peer == peer);
+            foreach (var (owner, streamID) in room.audioStreams.FindAll(s => s.peer == peer))
+                foreach (var other in room.peers) other.Send(OpAudioStreamClosed, owner.clientID, streamID);
+            room.audioStreams.RemoveAll(s => s.peer == peer);
             Console.WriteLine($"ObnoroServer: room {room.id}: client {peer.clientID} left.");
         }
 
