@@ -375,8 +375,9 @@ namespace Normal.Realtime.Native
         public static int ClientCreateAudioInputStream(IntPtr client, bool voice, int sampleRate, int channels)
         {
             var c = Get<NativeClient>(client);
-            if (c.state == Client.ClientState.Connected) c.link.Send(OpAudioStreamOpened, c.streamCount + 1);
-            return ++c.streamCount;
+            int streamID = ++c.streamCount;
+            if (c.state == Client.ClientState.Connected) c.link.Send(OpAudioStreamOpened, streamID);
+            return streamID;
         }
 
         /// <summary>True for a stream another client of the room opened and has not dropped.</summary>
