@@ -133,4 +133,28 @@ public class RealtimeTests : IDisposable
         var c = Connect("C");
         Assert.NotNull(ViewOf(c.realtime, prefabName));
     }
+
+    [Fact]
+    public void OwnerKeepsAProtectedPrefabAndItsLeaveDestroysIt()
+    {
+        var a = Connect("A");
+        var b = Connect("B");
+        var protectedView = Realtime.Instantiate("Cube", true, true, true, a.realtime).GetComponent<RealtimeView>();
+        var plainView = Realtime.Instantiate("Ball", true, false, false, a.realtime).GetComponent<RealtimeView>();
+        RealtimeView bProtected = null, bPlain = null;
+        Pump(() => (bProtected = ViewOf(b.realtime, "Cube")) != null && (bPlain = ViewOf(b.realtime, "Ball")) != null);
+
+        bProtected.RequestOwnership();
+        bPlain.RequestOwnership();
+        Pump(() => plainView.ownerIDSelf == 1 && bProtected.ownerIDSelf == 0);
+        Assert.Equal(0, protectedView.ownerIDSelf);
+
+        a.realtime.room.Disconnect();
+        Pump(() => ViewOf(b.realtime, "Cube") == null);
+        Assert.NotNull(ViewOf(b.realtime, "Ball"));
+
+        var c = Connect("C");
+        Assert.Null(ViewOf(c.realtime, "Cube"));
+        Assert.NotNull(ViewOf(c.realtime, "Ball"));
+    }
 }

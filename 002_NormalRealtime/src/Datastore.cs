@@ -181,6 +181,18 @@ namespace Normal.Realtime
             Bind(view, model, () => new ReadStream(buffer).DeserializeModel(model, context));
         }
 
+        /// <summary>
+        /// A prefab view that the server dropped: its model leaves the room and its GameObject goes to the prefab
+        /// instantiate delegate.
+        /// </summary>
+        void DestroyPrefabView(RealtimeViewModel model)
+        {
+            var view = _boundViews.Find(v => v.model == model);
+            _boundViews.Remove(view);
+            view.Unbind();
+            _datastoreRoom.prefabInstantiateDelegate.DestroyRealtimePrefab(view.gameObject);
+        }
+
         void KeepUnboundSceneViewData(uint sceneViewID, ReadBuffer buffer, StreamContext context)
         {
             if (!_unboundSceneViewData.TryGetValue(sceneViewID, out var data))
@@ -207,7 +219,7 @@ namespace Normal.Realtime
             {
                 _roomModel = roomModel;
                 sceneViews = new ViewCollection(datastore.KeepUnboundSceneViewData);
-                prefabViews = new ViewCollection(datastore.ReadNewPrefabView);
+                prefabViews = new ViewCollection(datastore.ReadNewPrefabView, datastore.DestroyPrefabView);
                 SetChildren(roomModel != null ? new[] { roomModel, sceneViews, prefabViews } : new RealtimeModel[] { sceneViews, prefabViews });
             }
 
@@ -269,10 +281,12 @@ namespace Normal.Realtime
             readonly Dictionary<uint, RealtimeViewModel> _views = new Dictionary<uint, RealtimeViewModel>();
             readonly HashSet<uint> _unsentViews = new HashSet<uint>();
             readonly Action<uint, ReadBuffer, StreamContext> _readUnknownView;
+            readonly Action<RealtimeViewModel> _removedView;
 
-            public ViewCollection(Action<uint, ReadBuffer, StreamContext> readUnknownView)
+            public ViewCollection(Action<uint, ReadBuffer, StreamContext> readUnknownView, Action<RealtimeViewModel> removedView = null)
             {
                 _readUnknownView = readUnknownView;
+                _removedView = removedView;
             }
 
             public void Add(uint viewID, RealtimeViewModel model, bool sendFull)
@@ -321,9 +335,19 @@ namespace Normal.Realtime
 
             protected override void Read(ReadStream stream, StreamContext context)
             {
-                while (stream.ReadNextPropertyID(out uint viewID))
+                while (stream.ReadNextPropertyID(out uint viewID, out var wireType))
                 {
-                    if (_views.TryGetValue(viewID, out var model))
+                    if (wireType == Serialization.Serialization.WireType.Null)
+                    {
+                        // The server dropped the view: a known one leaves the collection.
+                        stream.ReadNull();
+                        if (!_views.Remove(viewID, out var removed)) continue;
+                        _unsentViews.Remove(viewID);
+                        SetChildren(_views.Values);
+                        InvalidateCachedLength();
+                        _removedView?.Invoke(removed);
+                    }
+                    else if (_views.TryGetValue(viewID, out var model))
                     {
                         stream.ReadModel(model, context);
                     }

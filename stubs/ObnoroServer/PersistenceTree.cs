@@ -9,6 +9,10 @@
 //   varint           7 bits a byte, low bits first, high bit set on every byte but the last (WriteBuffer.WriteVarint32).
 // Merge: when the old and the new value of a property ID are both Model, their bodies merge property by property;
 // any other value replaces the old one; new property IDs are appended.
+// Meta-model: property 0 of a model (owner ID + 1 at property 2, 0 for none; lifetime flags at property 3). A reliable
+// frame that changes the owner of a model whose stored meta-model has PreventOwnershipTakeover and another client as
+// owner gets the stored owner back in place of the requested one.
+using System;
 using System.Collections.Generic;
 using System.IO;
 
@@ -16,6 +20,8 @@ namespace ObnoroServer
 {
     sealed class PersistenceTree
     {
+        const uint PreventOwnershipTakeover = 1 << 1;
+
         sealed class Property
         {
             public uint key;
@@ -25,35 +31,80 @@ namespace ObnoroServer
 
         readonly List<Property> _root = new List<Property>();
 
-        /// <summary>Merges the body of a delta frame into the tree. Throws InvalidDataException for a malformed frame.</summary>
-        public void MergeFrame(byte[] frame, bool reliable)
+        /// <summary>Merges the body of a delta frame of client sender into the tree and returns the frame to pass on. Throws
+        /// InvalidDataException for a malformed frame.</summary>
+        public byte[] MergeFrame(byte[] frame, bool reliable, int sender)
         {
             int position = 0;
             if (reliable) ReadVarint(frame, ref position);
             ReadVarint(frame, ref position);
-            int length = (int)ReadVarint(frame, ref position);
-            Merge(_root, Parse(frame, ref position, position + length));
+            int header = position, length = (int)ReadVarint(frame, ref position);
+            var update = Parse(frame, ref position, position + length);
+            Merge(_root, update, sender);
+            return Frame(frame[..header], Write(update));
+        }
+
+        /// <summary>Drops each model whose meta-model passes drop(ownerID, lifetimeFlags), and returns a reliable delta
+        /// frame that names each dropped model with a Null value at its place, or null when none is dropped.</summary>
+        public byte[] DropModels(Func<int, uint, bool> drop)
+        {
+            var dropped = Drop(_root, drop);
+            return dropped.Count == 0 ? null : Frame(new byte[] { 0, 0 }, Write(dropped)); // update ID 0, room time 0
         }
 
         /// <summary>The full-state frame of the tree.</summary>
-        public byte[] FullState()
+        public byte[] FullState() => Frame(new byte[0], Write(_root));
+
+        static byte[] Frame(byte[] header, byte[] body)
         {
-            var body = Write(_root);
             var frame = new MemoryStream();
+            frame.Write(header);
             WriteVarint(frame, (uint)body.Length);
             frame.Write(body);
             return frame.ToArray();
         }
 
-        static void Merge(List<Property> tree, List<Property> update)
+        static void Merge(List<Property> tree, List<Property> update, int sender)
         {
             foreach (var property in update)
             {
                 int index = tree.FindIndex(p => p.key >> 3 == property.key >> 3);
                 if (index < 0) tree.Add(property);
-                else if (tree[index].model != null && property.model != null) Merge(tree[index].model, property.model);
+                else if (tree[index].model != null && property.model != null)
+                {
+                    var stored = tree[index].model;
+                    uint owner = Varint(stored, 2);
+                    if (property.key >> 3 == 0 && (Varint(stored, 3) & PreventOwnershipTakeover) != 0 && owner != 0 && owner != sender + 1)
+                        foreach (var change in property.model.FindAll(p => p.key >> 3 == 2)) change.payload = stored.Find(p => p.key >> 3 == 2).payload;
+                    Merge(stored, property.model, sender);
+                }
                 else tree[index] = property;
             }
+        }
+
+        static List<Property> Drop(List<Property> tree, Func<int, uint, bool> drop)
+        {
+            var dropped = new List<Property>();
+            foreach (var property in tree.ToArray())
+            {
+                if (property.model == null) continue;
+                var meta = property.model.Find(p => p.key >> 3 == 0)?.model;
+                if (meta != null && drop((int)Varint(meta, 2) - 1, Varint(meta, 3)))
+                {
+                    tree.Remove(property);
+                    dropped.Add(new Property { key = property.key >> 3 << 3, payload = new byte[0] });
+                }
+                else if (Drop(property.model, drop) is var inner && inner.Count > 0) dropped.Add(new Property { key = property.key, model = inner });
+            }
+            return dropped;
+        }
+
+        /// <summary>The Varint value of property ID id of a model, 0 when it has none.</summary>
+        static uint Varint(List<Property> model, uint id)
+        {
+            var property = model.Find(p => p.key == (id << 3 | 1));
+            int position = 0;
+            return property == null ? 0 : ReadVarint(property.payload, ref position);
         }
 
         static List<Property> Parse(byte[] data, ref int position, int end)

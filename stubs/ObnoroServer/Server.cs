@@ -5,8 +5,11 @@
 // type, an empty app key or an empty room name gets an error reply.
 // Room: client IDs 0,1,2.. in join order; the room clock counts seconds since the room was made; RPC messages go to
 // every client of the room, the sender included; persistence frames merge into the room's PersistenceTree and go
-// to every client (reliable) or to the others (unreliable); a joining client first gets the full state. An audio
-// stream a client opens is announced to the room's other clients and to those that join later, until its client leaves.
+// to every client (reliable) or to the others (unreliable); a joining client first gets the full state. A client's
+// leave drops the models that go with it (DestroyWhenOwnerLeaves, DestroyWhenOwnerOrLastClientLeaves; with the last
+// client also DestroyWhenLastClientLeaves and unowned DestroyWhenOwnerOrLastClientLeaves) and sends the others a Null
+// for each. An audio stream a client opens is announced to the room's other clients and to those that join later, until
+// its client leaves.
 // Media room: a producer is announced to the room's other clients as a consumer; closing the producer, or its
 // client leaving, closes those consumers. Rooms live as long as the server.
 using System;
@@ -25,6 +28,8 @@ namespace ObnoroServer
         const byte OpMatch = 1, OpJoin = 2, OpJoined = 3, OpPersistence = 4, OpRPC = 5, OpProduce = 6,
             OpCloseProducer = 7, OpTaskDone = 8, OpConsumerCreated = 9, OpConsumerClosed = 10, OpError = 11,
             OpAudioStreamOpened = 12, OpAudioStreamClosed = 13;
+        // Lifetime flags of a model's meta-model, as in MetaModel.cs.
+        const uint DestroyWhenOwnerOrLastClientLeaves = 1 << 0, DestroyWhenLastClientLeaves = 1 << 2, DestroyWhenOwnerLeaves = 1 << 3;
 
         /// <summary>The port listened on (the free one picked when Start got 0). The matcher URL is ws://127.0.0.1:Port.</summary>
         public int Port { get; }
@@ -148,7 +153,7 @@ namespace ObnoroServer
                     bool reliable = frame.ReadBoolean();
                     var data = frame.ReadBytes(frame.ReadInt32());
                     if (room == null) break;
-                    try { room.tree.MergeFrame(data, reliable); }
+                    try { data = room.tree.MergeFrame(data, reliable, peer.clientID); }
                     catch (InvalidDataException e)
                     {
                         Console.Error.WriteLine($"ObnoroServer: room {room.id}: dropped a persistence frame of client {peer.clientID}: {e.Message}");
@@ -254,6 +259,10 @@ namespace ObnoroServer
             foreach (var (owner, streamID) in room.audioStreams.FindAll(s => s.peer == peer))
                 foreach (var other in room.peers) other.Send(OpAudioStreamClosed, owner.clientID, streamID);
             room.audioStreams.RemoveAll(s => s.peer == peer);
+            bool last = room.peers.Count == 0;
+            var dropped = room.tree.DropModels((owner, flags) => owner == peer.clientID && (flags & (DestroyWhenOwnerOrLastClientLeaves | DestroyWhenOwnerLeaves)) != 0
+                || last && ((flags & DestroyWhenLastClientLeaves) != 0 || owner == -1 && (flags & DestroyWhenOwnerOrLastClientLeaves) != 0));
+            if (dropped != null) foreach (var other in room.peers) other.Send(OpPersistence, peer.clientID, true, dropped);
             Console.WriteLine($"ObnoroServer: room {room.id}: client {peer.clientID} left.");
         }
 
