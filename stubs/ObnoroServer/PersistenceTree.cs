@@ -7,8 +7,26 @@
 //                    Null=0 none, Varint=1 varint, Float=2 4 bytes, Double=3 8 bytes, LengthDelimited=4 varint length
 //                    + bytes, Model=5 varint length + nested body, Collection=6 varint type ID + varint length + body.
 //   varint           7 bits a byte, low bits first, high bit set on every byte but the last (WriteBuffer.WriteVarint32).
-// Merge: when the old and the new value of a property ID are both Model, their bodies merge property by property;
-// any other value replaces the old one; new property IDs are appended.
+// Merge: when the old and the new value of a property ID are both Model (or Collection, below), their bodies merge
+// property by property; any other value replaces the old one; new property IDs are appended.
+// Collections (type ID from GetCollectionTypeID) are kept in the full-model form their Read takes, values under their
+// keys or indices; per-value changes merge as nested models do, and the collection's update is answered in place:
+//   RealtimeSet 3          SetUpdate under 268435455, {i: {0 operation Add=0/Remove=1, 1 key, 2 value}}: an Add gets
+//                          the lowest key the room's set does not use, written into it; a Remove drops its key.
+//   RealtimeArray 2        ArrayUpdate under 268435455, {i: value}: each value is appended at the next index.
+//   RealtimeDictionary 1   DictionaryUpdate under 268435455, {i: {0 operation Add=0/Remove=1, 1 key, 2 value}}: an
+//                          Add stores its value under its key, a Remove drops it.
+//   StringKeyDictionary 5  values under key IDs (from 1); meta-model (property 0) extension 4 holds {1 dictionary
+//                          version, 2 {key ID: key}, 3 {key ID: 6-bit key version}}. Its requests (extension property
+//                          4, {i: {0 operation Insert=1/Remove=2/Clear=3, 1 dictionary version, 2 new key or 3 key ID
+//                          + 4 key version, 5 value}}) are each replaced by a response {0 operation, 1 dictionary
+//                          version, 3 key ID, 4 key version, 2 the key of a new key ID, 5 the inserted value}: Reject=0
+//                          when made against a key version (a new key that has a key ID by now included) or a
+//                          dictionary version that is no longer the room's; else the dictionary version moves on by
+//                          one, and Insert / Remove move the key version on by one, Clear drops values and key IDs.
+// MergeFrame answers with the sender's echo (its own update ID) and the frame for the others (update ID 0, as
+// collections take 0 for "not this client's update"); an unreliable frame goes to the others as it came.
+using System;
 using System.Collections.Generic;
 using System.IO;
 
@@ -16,30 +34,39 @@ namespace ObnoroServer
 {
     sealed class PersistenceTree
     {
+        const uint CollectionUpdate = 268435455; // the update property of RealtimeSet, RealtimeArray, RealtimeDictionary
+
         sealed class Property
         {
             public uint key;
-            public byte[] payload;        // the encoded value after the key, unless it is a Model
-            public List<Property> model;  // the nested properties of a Model value
+            public byte[] payload;        // the encoded value after the key, unless it is a Model or Collection
+            public List<Property> model;  // the nested properties of a Model or Collection value
+            public uint type;             // the type ID of a Collection
         }
 
         readonly List<Property> _root = new List<Property>();
 
-        /// <summary>Merges the body of a delta frame into the tree. Throws InvalidDataException for a malformed frame.</summary>
-        public void MergeFrame(byte[] frame, bool reliable)
+        /// <summary>Merges the body of a delta frame into the tree; returns the frame for the sender (null for an unreliable
+        /// frame) and the frame for the others. Throws InvalidDataException for a malformed frame.</summary>
+        public (byte[] echo, byte[] others) MergeFrame(byte[] frame, bool reliable)
         {
             int position = 0;
-            if (reliable) ReadVarint(frame, ref position);
-            ReadVarint(frame, ref position);
+            uint updateID = reliable ? ReadVarint(frame, ref position) : 0, time = ReadVarint(frame, ref position);
             int length = (int)ReadVarint(frame, ref position);
-            Merge(_root, Parse(frame, ref position, position + length));
+            var update = Parse(frame, ref position, position + length);
+            Merge(_root, update);
+            return reliable ? (Frame(update, updateID, time), Frame(update, 0, time)) : (null, frame);
         }
 
         /// <summary>The full-state frame of the tree.</summary>
-        public byte[] FullState()
+        public byte[] FullState() => Frame(_root);
+
+        /// <summary>The header varints, then the body's length and the body.</summary>
+        static byte[] Frame(List<Property> properties, params uint[] header)
         {
-            var body = Write(_root);
+            var body = Write(properties);
             var frame = new MemoryStream();
+            foreach (var value in header) WriteVarint(frame, value);
             WriteVarint(frame, (uint)body.Length);
             frame.Write(body);
             return frame.ToArray();
@@ -50,11 +77,122 @@ namespace ObnoroServer
             foreach (var property in update)
             {
                 int index = tree.FindIndex(p => p.key >> 3 == property.key >> 3);
-                if (index < 0) tree.Add(property);
-                else if (tree[index].model != null && property.model != null) Merge(tree[index].model, property.model);
-                else tree[index] = property;
+                // A new Model or Collection is merged into an empty one, so the collections in it are answered.
+                var stored = property.model == null ? property : index >= 0 && tree[index].model != null ? tree[index]
+                    : new Property { key = property.key, type = property.type, model = property.type != 5 ? new List<Property>()
+                        : new List<Property> { Model(0, Model(4, Varint(1, 0), Model(2), Model(3))) } };
+                if (index < 0) tree.Add(stored);
+                else tree[index] = stored;
+                if ((property.key & 7) == 6) MergeCollection(stored, property.model);
+                else if (property.model != null) Merge(stored.model, property.model);
             }
         }
+
+        /// <summary>Merges a collection's delta into its full-model form and answers its update in place.</summary>
+        static void MergeCollection(Property collection, List<Property> update)
+        {
+            var values = collection.model;
+            if (collection.type == 5)
+            {
+                // The requests are kept out of the stored meta-model and put back, answered.
+                var extension = Find(Find(update, 0)?.model, 4)?.model;
+                var requests = Find(extension, 4);
+                extension?.Remove(requests);
+                Merge(values, update);
+                if (requests == null) return;
+                Answer(values, requests.model);
+                extension.Add(requests);
+                return;
+            }
+            var changes = Find(update, CollectionUpdate);
+            Merge(values, update.FindAll(p => p != changes));
+            foreach (var change in changes?.model ?? new List<Property>())
+            {
+                if (collection.type == 2)
+                {
+                    values.Add(new Property { key = (uint)values.Count << 3 | 5, model = change.model });
+                    continue;
+                }
+                uint key = Value(change.model, 1);
+                bool add = Value(change.model, 0) == 0;
+                if (add && collection.type == 3)
+                {
+                    while (Find(values, key) != null) key++;
+                    change.model.Add(Varint(1, key));
+                }
+                values.RemoveAll(p => p.key >> 3 == key);
+                if (add) values.Add(new Property { key = key << 3 | 5, model = Find(change.model, 2).model });
+            }
+        }
+
+        /// <summary>Replaces each StringKeyDictionary request with its response, applying it to the stored values.</summary>
+        static void Answer(List<Property> values, List<Property> requests)
+        {
+            var extension = Find(Find(values, 0).model, 4).model;
+            List<Property> keyIDs = Find(extension, 2).model, versions = Find(extension, 3).model;
+            foreach (var request in requests)
+            {
+                uint operation = Value(request.model, 0), version = Value(extension, 1);
+                var key = Find(request.model, 2);
+                uint keyID = key == null ? Value(request.model, 3) : keyIDs.Find(p => p.payload.AsSpan().SequenceEqual(key.payload))?.key >> 3 ?? 0;
+                uint keyVersion = Value(versions, keyID);
+                var response = new List<Property>();
+                if (operation == 3 ? Value(request.model, 1) != version : Value(request.model, 4) != keyVersion)
+                {
+                    operation = 0;
+                }
+                else if (operation == 3)
+                {
+                    values.RemoveAll(p => p.key >> 3 != 0);
+                    keyIDs.Clear();
+                    versions.Clear();
+                }
+                else
+                {
+                    if (keyID == 0)
+                    {
+                        keyIDs.Add(new Property { key = (keyID = (uint)keyIDs.Count + 1) << 3 | 4, payload = key.payload });
+                        response.Add(key);
+                    }
+                    Set(versions, keyID, keyVersion = keyVersion + 1 & 63);
+                    values.RemoveAll(p => p.key >> 3 == keyID);
+                    if (operation == 1)
+                    {
+                        var value = Find(request.model, 5);
+                        values.Add(new Property { key = keyID << 3 | value.key & 7, type = value.type, model = value.model });
+                        response.Add(value);
+                    }
+                }
+                if (operation != 0) Set(extension, 1, version = version + 1 & 255);
+                response.AddRange(new[] { Varint(0, operation), Varint(1, version), Varint(3, keyID), Varint(4, keyVersion) });
+                request.model = response;
+            }
+        }
+
+        static Property Find(List<Property> model, uint id) => model?.Find(p => p.key >> 3 == id);
+
+        /// <summary>The value of a Varint property, 0 when it is missing.</summary>
+        static uint Value(List<Property> model, uint id)
+        {
+            int position = 0;
+            var property = Find(model, id);
+            return property == null ? 0 : ReadVarint(property.payload, ref position);
+        }
+
+        static void Set(List<Property> model, uint id, uint value)
+        {
+            model.RemoveAll(p => p.key >> 3 == id);
+            model.Add(Varint(id, value));
+        }
+
+        static Property Varint(uint id, uint value)
+        {
+            var payload = new MemoryStream();
+            WriteVarint(payload, value);
+            return new Property { key = id << 3 | 1, payload = payload.ToArray() };
+        }
+
+        static Property Model(uint id, params Property[] properties) => new Property { key = id << 3 | 5, model = new List<Property>(properties) };
 
         static List<Property> Parse(byte[] data, ref int position, int end)
         {
@@ -76,9 +214,8 @@ namespace ObnoroServer
                         property.model = Parse(data, ref position, position + length);
                         break;
                     case 6:
-                        ReadVarint(data, ref position);
-                        Skip(data, ref position);
-                        break;
+                        property.type = ReadVarint(data, ref position);
+                        goto case 5;
                     default: throw new InvalidDataException("Unknown wire type " + (property.key & 7) + ".");
                 }
                 if (position > end) throw new InvalidDataException("Property runs past the end of its model.");
@@ -99,6 +236,7 @@ namespace ObnoroServer
                     stream.Write(property.payload);
                     continue;
                 }
+                if ((property.key & 7) == 6) WriteVarint(stream, property.type);
                 var body = Write(property.model);
                 WriteVarint(stream, (uint)body.Length);
                 stream.Write(body);

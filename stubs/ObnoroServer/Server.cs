@@ -4,8 +4,9 @@
 // carries no ping results, then FoundRoom with the answer "obnoro://127.0.0.1:PORT/ROOMID"; an unknown request
 // type, an empty app key or an empty room name gets an error reply.
 // Room: client IDs 0,1,2.. in join order; the room clock counts seconds since the room was made; RPC messages go to
-// every client of the room, the sender included; persistence frames merge into the room's PersistenceTree and go
-// to every client (reliable) or to the others (unreliable); a joining client first gets the full state. An audio
+// every client of the room, the sender included; persistence frames merge into the room's PersistenceTree, which
+// answers a reliable one with an echo for the sender and a frame for the others (update ID 0) and passes an
+// unreliable one to the others; a joining client first gets the full state. An audio
 // stream a client opens is announced to the room's other clients and to those that join later, until its client leaves.
 // Media room: a producer is announced to the room's other clients as a consumer; closing the producer, or its
 // client leaving, closes those consumers. Rooms live as long as the server.
@@ -148,13 +149,14 @@ namespace ObnoroServer
                     bool reliable = frame.ReadBoolean();
                     var data = frame.ReadBytes(frame.ReadInt32());
                     if (room == null) break;
-                    try { room.tree.MergeFrame(data, reliable); }
+                    byte[] echo, others;
+                    try { (echo, others) = room.tree.MergeFrame(data, reliable); }
                     catch (InvalidDataException e)
                     {
                         Console.Error.WriteLine($"ObnoroServer: room {room.id}: dropped a persistence frame of client {peer.clientID}: {e.Message}");
                         break;
                     }
-                    foreach (var other in room.peers) if (reliable || other != peer) other.Send(OpPersistence, peer.clientID, reliable, data);
+                    foreach (var other in room.peers) if ((other == peer ? echo : others) is byte[] answer) other.Send(OpPersistence, peer.clientID, reliable, answer);
                     break;
                 }
                 case OpRPC:
