@@ -342,7 +342,6 @@ namespace Normal.Realtime
                         // The server dropped the view: a known one leaves the collection.
                         stream.ReadNull();
                         if (!_views.Remove(viewID, out var removed)) continue;
-                        _unsentViews.Remove(viewID);
                         SetChildren(_views.Values);
                         InvalidateCachedLength();
                         _removedView?.Invoke(removed);
