@@ -187,6 +187,8 @@ public class StartTests
         Assert.Contains("ConnectForm=on Connecting=off", state);
         Assert.Contains("connecting=False", state);
 
+        game.Send("mouse 960 1080", "press K"); // above the terrain's far edge
+        Assert.Contains("scenery: 0 objects", game.State());
         game.Send("mouse 960 540", "press K");
         Assert.Matches(@"scenery: [1-9]\d* objects", game.State());
         game.Send("click ToggleBlockers");

@@ -21,7 +21,7 @@ public class Blockers : MonoBehaviour
         _areCollidersVisible = visible;
         // Only the renderer on the same object as a collider is toggled, so colliders without a
         // MeshRenderer are skipped.
-        var colliders = GetComponentsInChildren<Collider>();
+        var colliders = BlockersParent.GetComponentsInChildren<Collider>();
 
         if (colliders == null) return;
 

@@ -21,12 +21,10 @@ public class PrefabInstantiator : MonoBehaviour
     // Update is called once per frame
     void Update()
     {
-        // Press K to scatter scenery at the point under the mouse along the camera's forward
-        // direction.
+        // Press K to scatter scenery at the point under the mouse.
         if (!Input.GetKeyDown(KeyCode.K)) return;
         
-        if (Physics.Raycast(_camera.ScreenToWorldPoint(Input.mousePosition),
-                _camera.transform.forward, out RaycastHit hitInfo)) 
+        if (Physics.Raycast(_camera.ScreenPointToRay(Input.mousePosition), out RaycastHit hitInfo)) 
         {
             SpawnPrefabs(hitInfo.point);
         }

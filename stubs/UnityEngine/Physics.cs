@@ -156,6 +156,22 @@ namespace UnityEngine
             var t = transform;
             return t.position + t.forward * p.z + t.right * (nx * halfW) + t.up * (ny * halfH);
         }
+
+        /// <summary>The ray from the camera through the screen point.</summary>
+        public Ray ScreenPointToRay(Vector3 p) =>
+            new Ray(transform.position, ScreenToWorldPoint(new Vector3(p.x, p.y, 1f)) - transform.position);
+    }
+
+    public struct Ray
+    {
+        public Vector3 origin { get; set; }
+        public Vector3 direction { get; set; }
+
+        public Ray(Vector3 origin, Vector3 direction)
+        {
+            this.origin = origin;
+            this.direction = direction.normalized;
+        }
     }
 
     public class Collision
@@ -177,6 +193,9 @@ namespace UnityEngine
     {
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo) =>
             Raycast(origin, direction, out hitInfo, Mathf.Infinity);
+
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo) =>
+            Raycast(ray.origin, ray.direction, out hitInfo, Mathf.Infinity);
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance)
         {
