@@ -74,6 +74,24 @@ public sealed class NativeTests : IDisposable
     }
 
     [Fact]
+    public void DisconnectCancelsAConnectThatReplacedAnEarlierOne()
+    {
+        Engine.Step(0);
+        using var room = new DatastoreRoom();
+        Task first = room.Connect("lobby", Options), second = room.Connect("lobby", Options);
+        Pump(() => first.IsCompleted);
+        room.Disconnect();
+        Pump(() => second.IsCompleted, () => room.Tick(0.02));
+        using var media = new MediaRoom();
+        Task firstMedia = media.Connect("voice", Options), secondMedia = media.Connect("voice", Options);
+        Pump(() => firstMedia.IsCompleted);
+        media.Disconnect();
+        Pump(() => secondMedia.IsCompleted, media.Tick);
+        Assert.True(second.IsCanceled && secondMedia.IsCanceled);
+        Assert.Equal((DatastoreRoom.State.Disconnected, MediaRoom.State.Disconnected), (room.state, media.state));
+    }
+
+    [Fact]
     public void RPCReachesBothRoomsWithTheSenderID()
     {
         Engine.Step(0);

@@ -145,6 +145,13 @@ public class TimingTests
         Engine.Step(0.02f);
         Assert.Equal((2, 1, State.Completed), (steps, cleanups, ctx.state));
         Assert.Null(runner.RunCoroutine(ctx));
+
+        // A body that completes before its first yield.
+        var early = new Context { cleanupAction = () => cleanups++ };
+        IEnumerator Done() { early.CompleteAndCleanUp(); yield break; }
+        early.Bind(Done());
+        runner.RunCoroutine(early);
+        Assert.Equal((2, State.Completed), (cleanups, early.state));
     }
 
     [Fact]

@@ -34,10 +34,11 @@ namespace Normal.Realtime
 
 			try
 			{
-				// Tracked only after a successful start. If starting throws, the context never
-				// enters the set and OnDestroy will not touch it.
+				// Tracked only after a successful start, and only while still running: a body that
+				// completes before its first yield has already left. If starting throws, the context
+				// never enters the set and OnDestroy will not touch it.
 				coroutineContext._StartWithCoroutineRunner(this);
-				_activeCoroutines.Add(coroutineContext);
+				if (coroutineContext.state == CoroutineContext.State.Running) _activeCoroutines.Add(coroutineContext);
 				return coroutineContext;
 			}
 			catch (Exception e)
@@ -205,10 +206,10 @@ namespace Normal.Realtime
 
 				_coroutineRunner = coroutineRunner;
 
-				_coroutine = _coroutineRunner.StartCoroutine(_coroutineEnumerator);
-				// The state becomes Running only after StartCoroutine returns. Unity runs the
+				// The state becomes Running before StartCoroutine, because Unity runs the
 				// enumerator up to its first yield inside that call.
 				_state = State.Running;
+				_coroutine = _coroutineRunner.StartCoroutine(_coroutineEnumerator);
 			}
 
 			public void _OnDestroy()

@@ -242,14 +242,14 @@ namespace Normal.Realtime
             CancellationToken connectionCancellationToken = _activeRequestRoomOperationCancellationTokenSource.Token;
             // Passing the previous task chains the requests, so the datastore reset and client
             // swap never overlap with an older request.
-            _activeRequestRoomOperation = RequestRoom(roomName, connectOptions, connectionCancellationToken, _activeRequestRoomOperation);
+            Task requestRoomOperation = _activeRequestRoomOperation = RequestRoom(roomName, connectOptions, connectionCancellationToken, _activeRequestRoomOperation);
 
             // Wait to connect
             try
             {
                 // Reaching the next line means the native client exists. From here ClientTick
                 // drives the state toward ConnectedToRoom and Ready.
-                await _activeRequestRoomOperation;
+                await requestRoomOperation;
 
                 // Create a default prefab delegate if either of the passed in delegates are missing
                 DefaultRealtimePrefabDelegate defaultPrefabDelegate = (
@@ -265,7 +265,7 @@ namespace Normal.Realtime
                 // We're done. Change the connection state and bail out
                 SetState(State.ConnectingToRoom);
             }
-            catch (Exception operationException)
+            catch (Exception operationException) when (_activeRequestRoomOperation == requestRoomOperation)
             {
                 _activeRequestRoomOperation = null;
                 _activeRequestRoomOperationCancellationTokenSource = null;
@@ -286,8 +286,12 @@ namespace Normal.Realtime
             }
             finally
             {
-                _activeRequestRoomOperation = null;
-                _activeRequestRoomOperationCancellationTokenSource = null;
+                // A request that a newer Connect replaced leaves that one's fields and state alone.
+                if (_activeRequestRoomOperation == requestRoomOperation)
+                {
+                    _activeRequestRoomOperation = null;
+                    _activeRequestRoomOperationCancellationTokenSource = null;
+                }
             }
         }
 

@@ -100,18 +100,18 @@ namespace Normal.Realtime
             var cancellationToken = _activeRequestRoomOperationCancellationTokenSource.Token;
             // Passing the previous task makes this request wait until the cancelled one has fully
             // unwound, so two requests never swap the client at the same time.
-            _activeRequestRoomOperation = RequestRoom(roomName, connectOptions, cancellationToken, _activeRequestRoomOperation);
+            Task requestRoomOperation = _activeRequestRoomOperation = RequestRoom(roomName, connectOptions, cancellationToken, _activeRequestRoomOperation);
 
             try
             {
-                await _activeRequestRoomOperation;
+                await requestRoomOperation;
                 // Tick pumps the client only in ConnectingToRoom or Connected, so this transition
                 // is what lets client events start to flow.
                 SetState(State.ConnectingToRoom);
             }
-            catch (Exception e)
+            // Don't let a cancelled connect request complete any potentially in-progress later request
+            catch (Exception e) when (_activeRequestRoomOperation == requestRoomOperation)
             {
-                // Don't let a cancelled connect request complete any potentially in-progress later request
                 _activeRequestRoomOperation = null;
                 _activeRequestRoomOperationCancellationTokenSource = null;
 
@@ -132,8 +132,11 @@ namespace Normal.Realtime
             }
             finally
             {
-                _activeRequestRoomOperation = null;
-                _activeRequestRoomOperationCancellationTokenSource = null;
+                if (_activeRequestRoomOperation == requestRoomOperation)
+                {
+                    _activeRequestRoomOperation = null;
+                    _activeRequestRoomOperationCancellationTokenSource = null;
+                }
             }
         }
 
