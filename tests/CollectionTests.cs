@@ -40,6 +40,7 @@ public sealed class CollectionTests : IDisposable
     readonly ObnoroServer.Server _server = ObnoroServer.Server.Start(0);
     readonly List<DatastoreRoom> _rooms = new();
     readonly List<Collections> _models = new();
+    Action<Collections> _onJoin = _ => { };
 
     public CollectionTests()
     {
@@ -69,6 +70,7 @@ public sealed class CollectionTests : IDisposable
         var room = new DatastoreRoom();
         _rooms.Add(room);
         _models.Add(new Collections());
+        _onJoin(_models[^1]);
         room.Connect("collections", new Room.ConnectOptions { appKey = "key", matcherURL = "ws://127.0.0.1:" + _server.Port, roomModel = _models[^1] });
         Pump(() => room.connected);
         Assert.True(room.connected);
@@ -108,7 +110,10 @@ public sealed class CollectionTests : IDisposable
         Pump(() => b.array.Count == 2);
         b.array.Add(new Item { value = 3 });
         Pump(() => a.array.Count == 3);
+        var remote = new List<bool>();
+        _onJoin = c => c.array.modelAdded += (_, _, r) => remote.Add(r);
         JoinAndCheck(m => m.array.Select(i => i.value.ToString()), "1", "2", "3");
+        Assert.Equal(new[] { true, true, true }, remote); // c reads them from the room's full model
     }
 
     [Fact]

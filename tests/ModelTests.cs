@@ -221,6 +221,14 @@ public class ModelTests
     }
 
     [Fact]
+    public void ReadBufferRejectsASkipPastItsEnd()
+    {
+        var b = new ReadBuffer(new byte[] { 1, 2 });
+        b.ReadByte();
+        Assert.Throws<SerializationException>(() => b.SkipBytes(int.MaxValue));
+    }
+
+    [Fact]
     public void WriteStreamRejectsAModelWhoseLengthDoesNotMatchItsBytes()
         => Assert.Throws<SerializationException>(() => Write(new Lying(s => s.WriteVarint32(1, 1)), Full));
 }

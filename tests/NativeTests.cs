@@ -205,7 +205,9 @@ public sealed class NativeTests : IDisposable
         MatcherManager.ReleaseMatcher(URL + "/", other);
         MatcherManager.ReleaseMatcher(URL, matcher);
         matcher.Tick(); // still held once
+        var request = matcher.ConnectToRoom("ConnectToRoom", "key", "lobby", "", null);
         MatcherManager.ReleaseMatcher(URL, matcher);
+        Assert.Equal(Matcher.RequestState.RequestSent, matcher.GetRequestState(request)); // not closed before the delay
         var next = MatcherManager.ReserveMatcher(URL);
         Assert.NotSame(matcher, next);
         MatcherManager.ReleaseMatcher(URL, next);

@@ -98,10 +98,10 @@ public static class MatcherManager
     {
     	try
     	{
-    		matcher.Disconnect();
-    		// Disconnect comes first, then a one second wait, then Dispose, so pending messages
-    		// get time to be processed before native resources are freed.
+    		// A one second wait comes first, then Disconnect and Dispose, so pending messages
+    		// get time to be processed before the connection closes.
     		await Task.Delay(1000);
+    		matcher.Disconnect();
     		matcher.Dispose();
     	}
     	catch (Exception e)

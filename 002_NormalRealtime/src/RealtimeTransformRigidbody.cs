@@ -412,6 +412,8 @@ namespace Normal.Realtime {
             // Adapted from https://forum.unity.com/threads/manually-calculate-angular-velocity-of-gameobject.289462/#post-4302796
             Quaternion velocity = end * Quaternion.Inverse(start);
             velocity.ToAngleAxis(out var angleDeg, out var axis);
+            // ToAngleAxis gives 0 to 360, so a small backwards turn comes as nearly 360.
+            if (angleDeg > 180f) angleDeg -= 360f;
             var angleRad = angleDeg * Mathf.Deg2Rad;
             // Angle in radians divided by the time, giving radians per second around the axis.
             return axis * (angleRad * (1.0f / dt));

@@ -7,6 +7,7 @@ namespace Normal.Realtime.Native
         /// </summary>
         public enum EventType : int
         {
+            AudioInputStreamOpened,
             AudioInputStreamClosed,
             AudioOutputStreamOpened,
             AudioOutputStreamClosed

@@ -238,7 +238,7 @@ namespace Normal.Realtime.Serialization
             {
                 value = new OwnerID
                 {
-                    value = ReadStream.ConvertUIntToNegativeOneInt(stream.ReadUInt())
+                    value = ReadStream.ConvertUIntToNegativeOneInt(stream.ReadStructUInt())
                 };
             }
         }

@@ -59,7 +59,7 @@ namespace Normal.Realtime.Serialization
 
             if (length == 0) return;
             
-            if (_position + length > _buffer.Length)
+            if (length > _buffer.Length - _position)
                 throw SerializationException.ReadBufferLengthExceeded(_buffer.Length);
 
             Buffer.BlockCopy(_buffer, _position, buffer, offset, length);
@@ -169,7 +169,7 @@ namespace Normal.Realtime.Serialization
             if (lengthInBytes < 0)
                 throw new ArgumentOutOfRangeException("SkipBytes called with a length less than zero (" + lengthInBytes + ").");
 
-            if (_position + lengthInBytes > _buffer.Length)
+            if (lengthInBytes > _buffer.Length - _position)
                 throw SerializationException.ReadBufferLengthExceeded(_buffer.Length);
 
             var stringResult = Encoding.UTF8.GetString(_buffer, _position, lengthInBytes);
@@ -182,7 +182,7 @@ namespace Normal.Realtime.Serialization
             if (length < 0)
                 throw new ArgumentOutOfRangeException("SkipBytes called with a length less than zero (" + length + ").");
 
-            if (_position + length > _buffer.Length)
+            if (length > _buffer.Length - _position)
                 throw SerializationException.ReadBufferLengthExceeded(_buffer.Length);
 
             _position += length;

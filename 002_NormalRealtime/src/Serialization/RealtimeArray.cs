@@ -209,7 +209,7 @@ namespace Normal.Realtime.Serialization {
 
 					// Dispatch events only after the _storage has been updated entirely (so accessing the list is safe)
 					if (wasNewValueCreated) {
-						SafeDispatchModelAdded(value, remote: false);
+						SafeDispatchModelAdded(value, remote: true);
 					}
 				}
 				return;
