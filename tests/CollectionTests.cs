@@ -121,11 +121,14 @@ public sealed class CollectionTests : IDisposable
     {
         Collections a = Join(), b = Join();
         a.dictionary.Add(10, new Item { value = 1 });
-        a.dictionary.Add(11, new Item { value = 2 });
+        a.dictionary.Add(11, new Item { value = 4 });
+        a.dictionary[11] = new Item { value = 2 }; // in the same unsent batch
+        Assert.Equal(2, a.dictionary[11].value);
         Pump(() => b.dictionary.ContainsKey(11));
         b.dictionary.Add(12, new Item { value = 3 });
         Pump(() => a.dictionary.ContainsKey(12));
         a.dictionary.Remove(10);
+        Assert.False(a.dictionary.Remove(10));
         Pump(() => !b.dictionary.ContainsKey(10));
         JoinAndCheck(m => m.dictionary.Select(p => p.Key + ":" + p.Value.value), "11:2", "12:3");
     }

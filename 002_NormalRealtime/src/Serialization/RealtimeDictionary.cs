@@ -444,9 +444,9 @@ namespace Normal.Realtime.Serialization
             var valueExistsInDictionary = false;
             var foundValue = default(TValue);
 
-            // The true argument presumably makes this search include the local batch as well. Case
-            // 1 already handled a pending remove there, so a hit can only be an earlier pending
-            // add.
+            // The false argument makes this search include the local batch as well. Case 1
+            // already handled a pending remove there, so a hit there can only be an earlier
+            // pending add.
             _cache.IterateThroughCacheNewestFirst((entry) => {
                 var updateCreatedValue = false;
 
@@ -459,7 +459,7 @@ namespace Normal.Realtime.Serialization
                 }
 
                 return false;
-            }, true);
+            }, false);
 
             // Storage is consulted only when no pending change mentions the key, because a pending
             // remove must hide the stored value.
@@ -479,9 +479,13 @@ namespace Normal.Realtime.Serialization
                     throw new System.ArgumentException("Attempting to add value under an existing key.");
                 }
 
-                // An overwrite is queued as another add. Readers take the newest matching
-                // operation, so the new value wins over the one already present.
-                _cache.localCache.AddValueToDictionary(key, value);
+                // An overwrite of a pending local add takes its place in the batch, so the ops stay
+                // unique per key; otherwise it is queued as another add.
+                var pendingValue = default(TValue);
+                if (_cache.localCache.ReplaceAddOperationWithRemoveIfExists(key, ref pendingValue))
+                    _cache.localCache.ReplaceRemoveOperationWithAddIfExists(key, value);
+                else
+                    _cache.localCache.AddValueToDictionary(key, value);
 
                 // Set parents
                 CollectionUtilities.SetParentOnIModel(foundValue, null);
@@ -554,7 +558,7 @@ namespace Normal.Realtime.Serialization
                 }
 
                 return false;
-            }, true);
+            }, false);
 
             // A stored value counts only when no pending change mentions the key; a pending remove
             // means the key is already gone and this returns false.
