@@ -156,6 +156,17 @@ public sealed class NativeTests : IDisposable
     }
 
     [Fact]
+    public void MediaRoomDisposedByItsOwnStateHandlerStopsQuietly()
+    {
+        Engine.Step(0);
+        var room = new MediaRoom();
+        bool disposed = false;
+        room.stateChanged += (r, previous, state) => { if (state == MediaRoom.State.Connected) { r.Dispose(); disposed = true; } };
+        room.Connect("voice", Options);
+        Pump(() => disposed, room.Tick);
+    }
+
+    [Fact]
     public void MuteIsSetAndRead()
     {
         Engine.Step(0);

@@ -51,7 +51,7 @@ namespace Normal.Realtime
 
         /// <summary>
         /// Example: with a send interval of 0.05 and 0.1 of measured latency, the target band is
-        /// [0.17, 0.21]. The first call snaps delay to the bottom of that band.
+        /// [0.17, 0.21]. The first call snaps delay to the bottom of that band, within the 0.3 maximum.
         /// </summary>
         public void Adjust(double sent, double arrived, double sendrate)
         {
@@ -65,7 +65,7 @@ namespace Normal.Realtime
             if (!_initialized)
             {
                 _initialized = true;
-                delay = minDelay;
+                delay = Mathf.Min(minDelay, MAXIMUM_DELAY);
                 basis = sent;
                 return;
             }

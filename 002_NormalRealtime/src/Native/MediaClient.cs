@@ -124,8 +124,8 @@ namespace Normal.Realtime.Native
             var eventType = -1;
             // Drains every queued event in one call, and a negative type means the queue is empty.
             // Each event's payload is read right after its type and before the next type is
-            // fetched.
-            while ((eventType = Plugin.MediaClientGetNextAvailableEventType(_native)) >= 0)
+            // fetched. A handler that disposes the client ends the loop.
+            while (_native != IntPtr.Zero && (eventType = Plugin.MediaClientGetNextAvailableEventType(_native)) >= 0)
             {
                 switch (eventType)
                 {

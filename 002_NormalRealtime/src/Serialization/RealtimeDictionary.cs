@@ -119,6 +119,9 @@ namespace Normal.Realtime.Serialization
 
                                 stream.ReadModel((IStreamReader)value, context, false);
                                 break;
+                            default:
+                                stream.SkipProperty();
+                                break;
                         }
                     }
                 }

@@ -111,9 +111,10 @@ namespace Normal.Realtime.Serialization
                             }
                         }
                         else {
-                            // The update is left unread here, and the loop moves straight to the
-                            // next property ID.
+                            // The update is skipped unread, and the loop moves on to the next
+                            // property ID.
                             Debug.LogError("Received CollectionUpdate on unreliable channel. This is an error! Ignoring.");
+                            stream.SkipProperty();
                         }
                     }
                     // Try to read an object update

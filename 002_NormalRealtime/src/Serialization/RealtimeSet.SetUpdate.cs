@@ -422,6 +422,9 @@ namespace Normal.Realtime.Serialization
                                     stream.SkipProperty();
                                 }
                                 break;
+                            default:
+                                stream.SkipProperty();
+                                break;
                         }
                     }
                 }

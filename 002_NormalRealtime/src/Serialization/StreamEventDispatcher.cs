@@ -43,8 +43,9 @@ namespace Normal.Realtime.Serialization {
 		public void InvokeCallbacksForUpdateID(uint updateID) {
 			if (_storage.TryGetValue(updateID, out HashSet<StreamUpdateCallback> callbacks)) {
 				_mutationLock = true;
-				foreach (var callback in callbacks) {
-					SafeInvoke(callback, updateID);
+				// A copy is walked, so a callback may remove itself or another; a removed one is not called.
+				foreach (var callback in new List<StreamUpdateCallback>(callbacks)) {
+					if (callbacks.Contains(callback)) SafeInvoke(callback, updateID);
 				}
 
 				callbacks.Clear();
