@@ -67,15 +67,15 @@ public class GameState : RealtimeModel {
         var length = 0;
         if (context.fullModel) {
             FlattenCache();
-            length += WriteStream.WriteVarint32Length(1, _firstPlayerSpawned ? 1u : 0u);
-            length += WriteStream.WriteVarint32Length(2, _secondPlayerSpawned ? 1u : 0u);
+            length += WriteStream.WriteVarint32Length((uint)PropertyID.FirstPlayerSpawned, _firstPlayerSpawned ? 1u : 0u);
+            length += WriteStream.WriteVarint32Length((uint)PropertyID.SecondPlayerSpawned, _secondPlayerSpawned ? 1u : 0u);
         } else if (context.reliableChannel) {
             var cache = _cache.localCache;
             if (cache.firstPlayerSpawnedSet) {
-                length += WriteStream.WriteVarint32Length(1, cache.firstPlayerSpawned ? 1u : 0u);
+                length += WriteStream.WriteVarint32Length((uint)PropertyID.FirstPlayerSpawned, cache.firstPlayerSpawned ? 1u : 0u);
             }
             if (cache.secondPlayerSpawnedSet) {
-                length += WriteStream.WriteVarint32Length(2, cache.secondPlayerSpawned ? 1u : 0u);
+                length += WriteStream.WriteVarint32Length((uint)PropertyID.SecondPlayerSpawned, cache.secondPlayerSpawned ? 1u : 0u);
             }
         }
         return length;
