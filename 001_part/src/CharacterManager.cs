@@ -19,12 +19,12 @@ public class CharacterManager : MonoBehaviour {
     /// The local player is the player that is controlled by the local user,
     /// based on the IsLocalPlayer from the Character component.
     /// </summary>
-    public Character LocalPlayer => FindObjectsOfType<Character>().FirstOrDefault(c => c.IsLocalPlayer) is { } localPlayer ? localPlayer : null;
+    public Character LocalPlayer => FindObjectsOfType<Character>().FirstOrDefault(c => c.IsLocalPlayer);
 
     /// <summary>
     /// The other player is the player that is not controlled by the local user.
     /// </summary>
-    public Character OtherPlayer => FindObjectsOfType<Character>().FirstOrDefault(c => !c.IsLocalPlayer) is { } otherPlayer ? otherPlayer : null;
+    public Character OtherPlayer => FindObjectsOfType<Character>().FirstOrDefault(c => !c.IsLocalPlayer);
 
     public GameObject EndGameUI; // HINT: Show this UI when the players get close to winning
 
