@@ -49,15 +49,15 @@ public class PrefabInstantiator : MonoBehaviour
             
             // Prefabs must not be empty, because Random.Range would then give index 0 into an
             // empty array.
-            var obj = Prefabs[Random.Range(0, Prefabs.Length)];
+            var prefab = Prefabs[Random.Range(0, Prefabs.Length)];
             // Integer Range gives whole-degree yaw from 0 to 359.
             var rot = Quaternion.AngleAxis(Random.Range(0, 360), Vector3.up);
 
             // The instantiated prefab.
-            var prefab = Instantiate(obj, result.point + Offset, rot, Parent);
+            var instance = Instantiate(prefab, result.point + Offset, rot, Parent);
             
             // Couldn't scale during the initial instantiation for some reason, so we do it afterwards.
-            prefab.transform.localScale = Vector3.one * Random.Range(ScaleModRange.x, ScaleModRange.y);
+            instance.transform.localScale = Vector3.one * Random.Range(ScaleModRange.x, ScaleModRange.y);
         }
     }
 }
