@@ -191,8 +191,8 @@ namespace Normal.Realtime.Serialization
             // example, 26 gives ID 3 and type 2.
             var header = _buffer.ReadVarint32();
 
-            propertyID = header >> 3;
-            wireType   = (WireType)(header & 7);
+            propertyID = header >> WireTypeBitLength;
+            wireType   = (WireType)(header & WireTypeBitMask);
         }
 
         private static string GetIndentStringForLevel(int level)

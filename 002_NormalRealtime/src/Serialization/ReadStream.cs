@@ -38,7 +38,7 @@ namespace Normal.Realtime.Serialization {
 		public static Vector2 Vector2FromBytes(byte[] buffer, int offset = 0) {
 			if (offset + 8 > buffer.Length) {
 				Debug.LogError("Failed to decode Vector2 from bytes. Buffer isn't large enough.");
-				return Vector3.zero;
+				return Vector2.zero;
 			}
 
 			Vector2 result;
@@ -110,18 +110,18 @@ namespace Normal.Realtime.Serialization {
 		public static float BytesToFloat(byte[] buffer, ref int offset) {
 			// If no conversion is required, take the failfast route.
 			if (BitConverter.IsLittleEndian) {
-				float result_linear = BitConverter.ToSingle(buffer, offset);
+				float result = BitConverter.ToSingle(buffer, offset);
 				offset += 4;
-				return result_linear;
+				return result;
 			}
 
-			byte[] result_var = new byte[4];
-			Buffer.BlockCopy(buffer, offset, result_var, 0, 4);
-			Array.Reverse(result_var);
+			byte[] bytes = new byte[4];
+			Buffer.BlockCopy(buffer, offset, bytes, 0, 4);
+			Array.Reverse(bytes);
 			offset += 4;
 
 			// Swap the byte order, then convert.
-			return BitConverter.ToSingle(result_var, 0);
+			return BitConverter.ToSingle(bytes, 0);
 		}
 
 		public uint recursionLevelLimit = 64;
@@ -382,8 +382,8 @@ namespace Normal.Realtime.Serialization {
 
 		private void ReadRawPropertyKey(out uint propertyID, out WireType wireType) {
 			uint raw_encoded = _buffer.ReadVarint32();
-			propertyID = raw_encoded >> 3;
-			wireType = (WireType)(raw_encoded & 0x07);
+			propertyID = raw_encoded >> WireTypeBitLength;
+			wireType = (WireType)(raw_encoded & WireTypeBitMask);
 		}
 
 		/// <summary>

@@ -17,7 +17,7 @@ namespace Normal.Realtime.Serialization
         {
             return new SerializationException("WriteStream encountered a property ID that is " + 
                 "too large to serialize (" + propertyID + "). The maximum supported property ID is " + 
-                536870911u + ".");
+                PropertyIDMaxValue + ".");
         }
 
         public static SerializationException WriteBufferLengthExceeded(int length)

@@ -94,12 +94,12 @@ namespace Normal.Realtime.Serialization {
 		/// limit and steps back to 7.32 s.
 		/// </summary>
 		public static double DecodeRoomTime(double localRoomTime, uint packetRoomTime) {
-			var localMinusBufferRoomTime = localRoomTime + __clockBufferTime;
+			var localPlusBufferRoomTime = localRoomTime + __clockBufferTime;
 
 			// We want to go from a double to a compressed fixed.
 			// First we go from a float to a fixed. We do that by rounding the floating point
 			// value closest to an integral value.
-			ulong localRoomTimeAsFixed = ConvertFloatToFixed(localMinusBufferRoomTime);
+			ulong localRoomTimeAsFixed = ConvertFloatToFixed(localPlusBufferRoomTime);
 
 			// keep only the high bits of the local fixed value
 			var high = (long)localRoomTimeAsFixed & (-1L << __totalBits);

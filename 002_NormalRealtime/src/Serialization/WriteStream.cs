@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Text;
 using UnityEngine;
-using ConversionBuffer = System.BitConverter;
 
 namespace Normal.Realtime.Serialization
 {
@@ -160,10 +159,10 @@ namespace Normal.Realtime.Serialization
 		{
 			// BitConverter allocates a new 4-byte array on every call, so each component costs one
 			// small allocation.
-			byte[] bytes = ConversionBuffer.GetBytes(value);
+			byte[] bytes = BitConverter.GetBytes(value);
 			// The output is always little-endian, whatever the host byte order, so readers on any
 			// platform see the same bytes.
-			if (!ConversionBuffer.IsLittleEndian) Array.Reverse(bytes);
+			if (!BitConverter.IsLittleEndian) Array.Reverse(bytes);
 
 			// The caller must leave at least 4 bytes of room after the offset. Otherwise the array
 			// write throws IndexOutOfRangeException.
