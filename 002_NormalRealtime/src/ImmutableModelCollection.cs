@@ -35,7 +35,7 @@ namespace Normal.Realtime
         {
             // Property ID 0 is rejected at construction, so no child can be written or read under
             // it.
-            if (models.ContainsKey(0))
+            if (models.ContainsKey(MetaModel.ReservedPropertyID))
             {
                 throw new Exception("Invalid model map; property ID 0 is reserved.");
             }
@@ -68,7 +68,7 @@ namespace Normal.Realtime
         /// </summary>
         /// <param name="id">The ID to look up.</param>
         /// <returns>RealtimeModel object for the ID. Returns null if no mapping exists.</returns>
-        public new RealtimeModel this[uint id]
+        public RealtimeModel this[uint id]
         {
             get
             {

@@ -66,7 +66,7 @@ namespace Normal.Realtime {
 
 		public bool Read(ReadStream stream, StreamContext context) {
 			if (_isCollectionModel) {
-				stream.ReadCollection((IStreamReader)value, context);
+				stream.ReadCollection(value, context);
 			} else {
 				stream.ReadModel(value, context);
 			}

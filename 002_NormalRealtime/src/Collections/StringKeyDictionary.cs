@@ -44,7 +44,7 @@ namespace Normal.Realtime.Collections {
 				_keyIDsModel = new KeyIDsModel();
 				_keyVersionsModel = new KeyVersionsModel();
 				_pendingUpdates = new DictionaryUpdate();
-				_inflightUpdates = new Queue<StringKeyDictionary<TValue>.ModelExtension.DictionaryUpdate>();
+				_inflightUpdates = new Queue<DictionaryUpdate>();
 			}
 
 			public bool TryGetKeyIDForKey(string key, out uint keyID) {
@@ -147,7 +147,7 @@ namespace Normal.Realtime.Collections {
 						case (uint)PropertyID.DictionaryUpdate: {
 								// Discard old reliable packets
 								if (context.deltaUpdatesOnly && context.reliableChannel) {
-									var update = (DictionaryUpdate)null;
+									DictionaryUpdate update = null;
 									if (_inflightUpdates.Count > 0) {
 										var inflightUpdate = _inflightUpdates.Peek();
 										if (inflightUpdate.updateID < context.updateID) {
@@ -856,8 +856,7 @@ namespace Normal.Realtime.Collections {
 				throw new ArgumentException("Dictionary: Cannot add null or empty key.");
 			}
 
-			// The cast to object keeps the null test valid for an unconstrained generic type.
-			if (((TValue)((object)value)) == null) {
+			if (value == null) {
 				throw new ArgumentException("Dictionary: Cannot add null value.");
 			}
 
@@ -1024,7 +1023,7 @@ namespace Normal.Realtime.Collections {
 		protected override void Read(ReadStream stream, StreamContext context) {
 			while (stream.ReadNextPropertyID(out uint id)) {
 				// Property 0 is reserved for the meta model, so key IDs start at 1.
-				if (id == 0) {
+				if (id == MetaModel.ReservedPropertyID) {
 					// First value is reserved for MetaModel
 					ReadMetaModel(stream, context);
 					continue;

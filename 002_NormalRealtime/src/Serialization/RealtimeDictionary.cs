@@ -71,7 +71,7 @@ namespace Normal.Realtime.Serialization
 
                     if (operation == Operation.Add) {
                         sizeInBytes += WriteStream.WriteVarint32Length(1, key);
-                        sizeInBytes += WriteStream.WriteModelLength(2, (IStreamWriter)value, context, false);
+                        sizeInBytes += WriteStream.WriteModelLength(2, value, context, false);
                     } else if (operation == Operation.Remove) {
                         sizeInBytes += WriteStream.WriteVarint32Length(1, key);
                     }
@@ -88,7 +88,7 @@ namespace Normal.Realtime.Serialization
 
                     if (operation == Operation.Add) {
                         stream.WriteVarint32(1, key);
-                        stream.WriteModel(2, (IStreamWriter)value, context, false);
+                        stream.WriteModel(2, value, context, false);
                     } else if (operation == Operation.Remove) {
                         stream.WriteVarint32(1, key);
                     }
@@ -117,7 +117,7 @@ namespace Normal.Realtime.Serialization
                                     CollectionUtilities.SetParentOnIModel(value, _collection);
                                 }
 
-                                stream.ReadModel((IStreamReader)value, context, false);
+                                stream.ReadModel(value, context, false);
                                 break;
                             default:
                                 stream.SkipProperty();
@@ -758,7 +758,7 @@ namespace Normal.Realtime.Serialization
                 _cache.Clear();
 
                 foreach (var item in _storage) {
-                    sizeInBytes += WriteStream.WriteModelLength(item.Key, (IStreamWriter)item.Value, context, false);
+                    sizeInBytes += WriteStream.WriteModelLength(item.Key, item.Value, context, false);
                 }
             }
 
@@ -778,7 +778,7 @@ namespace Normal.Realtime.Serialization
                 }
 
                 foreach (var item in _storage) {
-                    sizeInBytes += WriteStream.WriteModelLength(item.Key, (IStreamWriter)item.Value, context, false);
+                    sizeInBytes += WriteStream.WriteModelLength(item.Key, item.Value, context, false);
                 }
             }
 
@@ -791,7 +791,7 @@ namespace Normal.Realtime.Serialization
 
             if (context.fullModel) {
                 foreach (var item in _storage) {
-                    stream.WriteModel(item.Key, (IStreamWriter)item.Value, context, false);
+                    stream.WriteModel(item.Key, item.Value, context, false);
                 }
                 return;
             }
@@ -808,7 +808,7 @@ namespace Normal.Realtime.Serialization
             }
 
             foreach (var item in _storage) {
-                stream.WriteModel(item.Key, (IStreamWriter)item.Value, context, false);
+                stream.WriteModel(item.Key, item.Value, context, false);
             }
         }
 
@@ -834,7 +834,7 @@ namespace Normal.Realtime.Serialization
                         addModel = true;
                     }
 
-                    stream.ReadModel((IStreamReader)value, context, false);
+                    stream.ReadModel(value, context, false);
 
                     if (addModel) {
                         SafeDispatchModelAdded(key, value, true);
@@ -940,7 +940,7 @@ namespace Normal.Realtime.Serialization
                         Debug.LogError("Received DictionaryUpdate on unreliable channel. This is an error! Ignoring.");
                     }
                 } else if (_storage.ContainsKey(propertyID)) {
-                    stream.ReadModel((IStreamReader)_storage[propertyID], context, false);
+                    stream.ReadModel(_storage[propertyID], context, false);
                 } else {
                     Debug.LogError("RealtimeDictionary received delta update for non-existent key (" + propertyID.ToString() + ")");
                     // Skips the payload so the stream stays aligned for the properties that

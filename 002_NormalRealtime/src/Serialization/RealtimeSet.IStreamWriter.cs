@@ -48,11 +48,9 @@ namespace Normal.Realtime.Serialization
                 // operations are never sent as deltas after a full write.
                 _cache.Clear();
 
-                uint index = 0;
-                foreach (KeyValuePair<uint, TValue> pair2 in _storage) 
+                foreach (KeyValuePair<uint, TValue> pair in _storage) 
                 {
-                    length += WriteStream.WriteModelLength(pair2.Key, pair2.Value, context);
-                    index++;
+                    length += WriteStream.WriteModelLength(pair.Key, pair.Value, context);
                 }
             }
             else
@@ -91,11 +89,9 @@ namespace Normal.Realtime.Serialization
 
             if (context.fullModel)
             {
-                uint nextKey = 0;
                 foreach (var pair in _storage)
                 {
                     stream.WriteModel(pair.Key, pair.Value, context);
-                    nextKey++;
                 }
             }
             else
