@@ -75,7 +75,7 @@ namespace Normal.Realtime {
 		protected void WriteMetaModel(WriteStream stream, StreamContext context) {
 			if (hasMetaModel) {
 				// The meta-model always uses property ID 0.
-				stream.WriteModel(0u, _metaModel, context);
+				stream.WriteModel(MetaModel.ReservedPropertyID, _metaModel, context);
 			}
 		}
 
@@ -96,7 +96,7 @@ namespace Normal.Realtime {
 		}
 
 		protected int MetaModelWriteLength(StreamContext context) {
-			return hasMetaModel ? WriteStream.WriteModelLength(0u, _metaModel, context) : 0;
+			return hasMetaModel ? WriteStream.WriteModelLength(MetaModel.ReservedPropertyID, _metaModel, context) : 0;
 		}
 
 		#region Tree management
@@ -356,22 +356,22 @@ namespace Normal.Realtime {
 				return ownerID;
 			}
 
-			var parentRecent = _parent.GetOwnerIDInHierarchy();
+			var parentOwnerID = _parent.GetOwnerIDInHierarchy();
 
 			// The parent is unowned, ownership of this
 			// model is the determining factor.
-			if (parentRecent == -1) {
+			if (parentOwnerID == -1) {
 				return ownerID;
 			}
 
 			// The local model is owned and its value contradicts
 			// it's parent model's ownership. It's ownership is ignored.
-			if (ownerID != -1 && ownerID != parentRecent) {
+			if (ownerID != -1 && ownerID != parentOwnerID) {
 				UnityEngine.Debug.LogError("Parent owner conflicts with model owner. No one will be able to edit this model tree.");
 			}
 
 			// On conflict the parent's owner is used anyway.
-			return parentRecent;
+			return parentOwnerID;
 		}
 
 		#region Deprecated

@@ -9,7 +9,7 @@ namespace Normal.Realtime
     /// Update.
     /// </summary>
     [DisallowMultipleComponent]
-    [DefaultExecutionOrder(-95)]
+    [DefaultExecutionOrder(RealtimeExecutionOrder.RealtimeTransform)]
     public sealed class RealtimeTransform : RealtimeComponent<RealtimeTransformModel>
     {
         #region Serialized Fields
@@ -159,20 +159,17 @@ namespace Normal.Realtime
 
         private void OnCollisionEnter(Collision collision)
         {
-            var rigidbodyStrategy = _strategy as RealtimeTransformRigidbody;
-            if (rigidbodyStrategy != null) rigidbodyStrategy.OnCollisionEnter(collision);
+            (_strategy as RealtimeTransformRigidbody)?.OnCollisionEnter(collision);
         }
 
         private void OnCollisionStay(Collision collision)
         {
-            var rigidbodyStrategy = _strategy as RealtimeTransformRigidbody;
-            if (rigidbodyStrategy != null) rigidbodyStrategy.OnCollisionStay(collision);
+            (_strategy as RealtimeTransformRigidbody)?.OnCollisionStay(collision);
         }
 
         private void OnCollisionExit(Collision collision)
         {
-            var rigidbodyStrategy = _strategy as RealtimeTransformRigidbody;
-            if (rigidbodyStrategy != null) rigidbodyStrategy.OnCollisionExit(collision);
+            (_strategy as RealtimeTransformRigidbody)?.OnCollisionExit(collision);
         }
 
         private void OnDestroy()

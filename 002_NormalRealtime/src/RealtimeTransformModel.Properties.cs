@@ -69,10 +69,10 @@ namespace Normal.Realtime
             get => (PhysicsState)_physicsStateProperty.value;
             set
             {
-                var value2 = (uint)value;
-                if (_physicsStateProperty.value == value2) return;
+                var rawValue = (uint)value;
+                if (_physicsStateProperty.value == rawValue) return;
 
-                _physicsStateProperty.value = value2;
+                _physicsStateProperty.value = rawValue;
                 InvalidateReliableLength();
             }
         }
@@ -389,40 +389,40 @@ namespace Normal.Realtime
                 switch (propertyID)
                 {
                     // ID 0 is the meta model, and its changes do not count toward anythingRead.
-                    case 0:
+                    case MetaModel.ReservedPropertyID:
                         ReadMetaModel(stream, context);
                         break;
-                    case (int)PropertyID.Position:
+                    case (uint)PropertyID.Position:
                         propertyChanged = _positionProperty.Read(stream, context);
                         break;
-                    case (int)PropertyID.Rotation:
+                    case (uint)PropertyID.Rotation:
                         propertyChanged = _rotationProperty.Read(stream, context);
                         break;
-                    case (int)PropertyID.Scale:
+                    case (uint)PropertyID.Scale:
                         propertyChanged = _scaleProperty.Read(stream, context);
                         break;
-                    case (int)PropertyID.Velocity:
+                    case (uint)PropertyID.Velocity:
                         propertyChanged = _velocityProperty.Read(stream, context);
                         break;
-                    case (int)PropertyID.AngularVelocity:
+                    case (uint)PropertyID.AngularVelocity:
                         propertyChanged = _angularVelocityProperty.Read(stream, context);
                         break;
-                    case (int)PropertyID.PhysicsState:
+                    case (uint)PropertyID.PhysicsState:
                         propertyChanged = _physicsStateProperty.Read(stream, context);
                         break;
-                    case (int)PropertyID.PhysicsBodyTimeOffset:
+                    case (uint)PropertyID.PhysicsBodyTimeOffset:
                         propertyChanged = _physicsBodyTimeOffsetProperty.Read(stream, context);
                         break;
-                    case (int)PropertyID.PhysicsStateTimeOffset:
+                    case (uint)PropertyID.PhysicsStateTimeOffset:
                         propertyChanged = _physicsStateTimeOffsetProperty.Read(stream, context);
                         break;
-                    case (int)PropertyID.SyncPosition:
+                    case (uint)PropertyID.SyncPosition:
                         propertyChanged = _syncPositionProperty.Read(stream, context);
                         break;
-                    case (int)PropertyID.SyncRotation:
+                    case (uint)PropertyID.SyncRotation:
                         propertyChanged = _syncRotationProperty.Read(stream, context);
                         break;
-                    case (int)PropertyID.SyncScale:
+                    case (uint)PropertyID.SyncScale:
                         propertyChanged = _syncScaleProperty.Read(stream, context);
                         break;
                     // Unknown IDs are skipped rather than treated as errors, so peers can add

@@ -118,12 +118,12 @@ namespace Normal.Realtime.Serialization
                 {
                     case PropertyID.ModelType:
                     {
-                        var _modelType = stream.ReadUInt();
+                        var receivedModelType = stream.ReadUInt();
                         // A mismatch is only logged and the local type is kept; the read
                         // continues.
-                        if (modelType != _modelType)
+                        if (modelType != receivedModelType)
                         {
-                            Debug.LogError($"MetaModel: Server proposed a model type that doesn't match the one this class is using. This is a bug! ({_modelType}, {modelType})");
+                            Debug.LogError($"MetaModel: Server proposed a model type that doesn't match the one this class is using. This is a bug! ({receivedModelType}, {modelType})");
                         }
                         break;
                     }
