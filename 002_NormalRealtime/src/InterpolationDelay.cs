@@ -17,7 +17,7 @@ namespace Normal.Realtime
 
         #region Variables
 
-        public float delay { get; private set; } = 0.1f;
+        public float delay { get; private set; } = DEFAULT_DELAY;
         public double basis { get; private set; } = 0;
 
         bool _initialized = false;
@@ -53,14 +53,14 @@ namespace Normal.Realtime
         /// Example: with a send interval of 0.05 and 0.1 of measured latency, the target band is
         /// [0.17, 0.21]. The first call snaps delay to the bottom of that band, within the 0.3 maximum.
         /// </summary>
-        public void Adjust(double sent, double arrived, double sendrate)
+        public void Adjust(double sent, double arrived, double sendInterval)
         {
             var measuredDelay = (float)(arrived - sent);
             
-            var realtimeSendrate = (float)sendrate;
+            var sendIntervalSeconds = (float)sendInterval;
 
-            var minDelay = realtimeSendrate + measuredDelay * 1.2f;
-            var maxDelay = realtimeSendrate + measuredDelay * 1.6f;
+            var minDelay = sendIntervalSeconds + measuredDelay * 1.2f;
+            var maxDelay = sendIntervalSeconds + measuredDelay * 1.6f;
 
             if (!_initialized)
             {

@@ -96,14 +96,14 @@ namespace Normal.Realtime
             float dampingScale = linearDamping * deltaTime;
             float dampingScaleAngular = angularDamping * deltaTime;
             float velocityScale = (1.0f - dampingScale);
-            float velocityScalarAngular = (1.0f - dampingScaleAngular);
+            float velocityScaleAngular = (1.0f - dampingScaleAngular);
             // NOTE: In the SDK this just performs a `max()`, which isn't the same as Unity's clamp.
             if (velocityScale < 0f)
                 velocityScale = 0f;
-            if (velocityScalarAngular < 0f)
-                velocityScalarAngular = 0f;
+            if (velocityScaleAngular < 0f)
+                velocityScaleAngular = 0f;
             linearVelocity *= velocityScale;
-            angularVelocity *= velocityScalarAngular;
+            angularVelocity *= velocityScaleAngular;
 
             // Apply maximum velocities.
             float maxLinearVelocitySqr = maxLinearVelocity * maxLinearVelocity;

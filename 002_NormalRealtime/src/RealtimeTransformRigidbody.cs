@@ -330,13 +330,13 @@ namespace Normal.Realtime {
                 
             // How far the fixed clock lags room time; receivers subtract it to get back the
             // fixed-step timestamp.
-            float now = (float) (roomTime - (double) _fixedRoomTime);
+            float fixedTimeOffset = (float) (roomTime - _fixedRoomTime);
             if (model.hasPhysicsBodyChanges) {
-                model.physicsBodyTimeOffset = now;
+                model.physicsBodyTimeOffset = fixedTimeOffset;
             }
             
             if (model.hasPhysicsStateChanges) {
-                model.physicsStateTimeOffset = now;
+                model.physicsStateTimeOffset = fixedTimeOffset;
             }
         }
 
@@ -410,8 +410,8 @@ namespace Normal.Realtime {
             }
             
             // Adapted from https://forum.unity.com/threads/manually-calculate-angular-velocity-of-gameobject.289462/#post-4302796
-            Quaternion velocity = end * Quaternion.Inverse(start);
-            velocity.ToAngleAxis(out var angleDeg, out var axis);
+            Quaternion deltaRotation = end * Quaternion.Inverse(start);
+            deltaRotation.ToAngleAxis(out var angleDeg, out var axis);
             // ToAngleAxis gives 0 to 360, so a small backwards turn comes as nearly 360.
             if (angleDeg > 180f) angleDeg -= 360f;
             var angleRad = angleDeg * Mathf.Deg2Rad;

@@ -17,19 +17,19 @@ namespace Normal.Realtime {
         private double _oldestTime;
 
         // Default Interpolator in case the constructor without the interpolator is used.
-        private static T __defaultInterpolator(TimelineEntry<T> a, TimelineEntry<T> b, float t) => a.value;
+        private static T DefaultInterpolator(TimelineEntry<T> a, TimelineEntry<T> b, float t) => a.value;
 
         // Default Extrapolator in case the constructor without the extrapolator is used.
-        private static T __defaultExtrapolator(TimelineEntry<T> frame, double time) => frame.value;
+        private static T DefaultExtrapolator(TimelineEntry<T> frame, double time) => frame.value;
 
         public Timeline() {
-            _interpolator = __defaultInterpolator;
-            _extrapolator = __defaultExtrapolator;
+            _interpolator = DefaultInterpolator;
+            _extrapolator = DefaultExtrapolator;
         }
 
         public Timeline(TimelineInterpolator<T> interpolator) {
             _interpolator = interpolator;
-            _extrapolator = __defaultExtrapolator;
+            _extrapolator = DefaultExtrapolator;
         }
 
         public Timeline(TimelineInterpolator<T> interpolator, TimelineExtrapolator<T> extrapolator) {
