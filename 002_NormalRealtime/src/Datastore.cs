@@ -8,7 +8,7 @@ namespace Normal.Realtime
     /// <summary>
     /// Keeps the room's model tree: the room model, the scene views keyed by their scene view ID and
     /// the prefab views keyed by an ID that the creating client makes unique. Each frame is the tree
-    /// written by WriteStream.SerializeModel; the server stand-in merges frames by this layout.
+    /// written by WriteStream.SerializeModel; the room server merges frames by this layout.
     /// </summary>
     public class Datastore
     {

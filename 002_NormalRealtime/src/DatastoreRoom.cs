@@ -14,7 +14,7 @@ namespace Normal.Realtime
     public class DatastoreRoom : IDisposable
     {
         /// <summary>
-        /// Various connection states used by the Room class and provided by connectionStateChanged.
+        /// Various connection states used by the Room class and provided by stateChanged.
         /// </summary>
         public enum State
         {
@@ -376,7 +376,7 @@ namespace Normal.Realtime
                 throw new Exception("Room object destroyed while connecting to a room");
             }
 
-            // Tear down the old client
+            // Install the new client
             SetClient(client);
         }
 
@@ -589,9 +589,9 @@ namespace Normal.Realtime
             }
 
             // Tells DeserializeDeltaUpdates whether this update came from the local client.
-            bool thisFromSelf = (sender == clientID);
+            bool fromSelf = (sender == clientID);
             // True while not yet Ready, meaning the message arrived during setup.
-            bool previousConnectionState = !(_state == State.Ready);
+            bool receivedBeforeReady = !(_state == State.Ready);
 
             try
             {
@@ -621,7 +621,7 @@ namespace Normal.Realtime
                     // Normal messages past this point.
                     SafeDispatchOnWillRead();
 
-                    _datastore.DeserializeDeltaUpdates(data, reliable, thisFromSelf, _time);
+                    _datastore.DeserializeDeltaUpdates(data, reliable, fromSelf, _time);
 
                     SafeDispatchOnDidRead();
                 }
@@ -631,14 +631,14 @@ namespace Normal.Realtime
                 // A failure during setup is analyzed as non-reliable whatever the transport flag
                 // was.
                 bool reliableForAnalysis = reliable;
-                if (previousConnectionState)
+                if (receivedBeforeReady)
                 {
                     reliableForAnalysis = false;
                 }
 
                 Debug.LogException(exception);
                 BufferAnalyzer bufferAnalyzer = new BufferAnalyzer();
-                Debug.LogError("Failed to deserialize incoming datastore message. Disconnecting. (" + previousConnectionState.ToString() + ") (" + reliable.ToString() + "): " + bufferAnalyzer.AnalyzeBuffer(new ReadBuffer(data), reliableForAnalysis, true));
+                Debug.LogError("Failed to deserialize incoming datastore message. Disconnecting. (" + receivedBeforeReady.ToString() + ") (" + reliable.ToString() + "): " + bufferAnalyzer.AnalyzeBuffer(new ReadBuffer(data), reliableForAnalysis, true));
                 // Any deserialize failure ends the connection. The Disconnect task is not awaited.
                 Disconnect();
             }

@@ -24,12 +24,11 @@ namespace Normal.Realtime
             {
                 // Media rooms send an empty client offer because the MediaClient is built only
                 // from the server's answer.
-                string serverOffer = await SendConnectToRoomRequest(matcher, "MediaRoom", appKey, roomName, "", webhookContext, cancellationToken, debugLogging);
+                string serverAnswer = await SendConnectToRoomRequest(matcher, "MediaRoom", appKey, roomName, "", webhookContext, cancellationToken, debugLogging);
                 // This check runs again after the await, so a cancellation that arrives during the
                 // wait does not build a client.
                 cancellationToken.ThrowIfCancellationRequested();
-                var mediaClient = new Normal.Realtime.Native.MediaClient(serverOffer);
-                return mediaClient;
+                return new Normal.Realtime.Native.MediaClient(serverAnswer);
             }
             finally
             {
@@ -59,11 +58,11 @@ namespace Normal.Realtime
 					var clientOffer = client.StartConnection();
 					// The offer comes from StartConnection and the answer is fed to Connect on the
 					// same client, so both steps have to use one Client instance.
-					var serverOffer = await SendConnectToRoomRequest(matcher, "Room", appKey, roomName, clientOffer, webhookContext, cancellationToken, debugLogging);
+					var serverAnswer = await SendConnectToRoomRequest(matcher, "Room", appKey, roomName, clientOffer, webhookContext, cancellationToken, debugLogging);
 					cancellationToken.ThrowIfCancellationRequested();
 
 					// Connect with the room.
-					client.Connect(serverOffer);
+					client.Connect(serverAnswer);
 
 					return client;
 				}
