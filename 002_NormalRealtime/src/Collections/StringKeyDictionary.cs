@@ -431,7 +431,7 @@ namespace Normal.Realtime.Collections {
 				}
 
 				public void Read(ReadStream stream, StreamContext context) {
-					// DictionaryKeys is only written out as a full state update. Delta updates are ignored.
+					// KeyIDsModel is only written out as a full state update. Delta updates are ignored.
 
 					if (context.deltaUpdatesOnly) {
 						Debug.LogError("Dictionary received a delta update for a dictionary key. This is a bug! Ignoring.");
@@ -486,7 +486,7 @@ namespace Normal.Realtime.Collections {
 				#region IStreamWriter
 
 				public int WriteLength(StreamContext context) {
-					// KeyVersionIDsModel is only written out as a full state update. Delta updates are ignored.
+					// KeyVersionsModel is only written out as a full state update. Delta updates are ignored.
 
 					if (context.deltaUpdatesOnly)
 					{
@@ -503,7 +503,7 @@ namespace Normal.Realtime.Collections {
 				}
 
 				public void Write(WriteStream stream, StreamContext context) {
-					// KeyVersionIDsModel is only written out as a full state update. Delta updates are ignored.
+					// KeyVersionsModel is only written out as a full state update. Delta updates are ignored.
 
 					if (context.deltaUpdatesOnly) {
 						return;
@@ -515,7 +515,7 @@ namespace Normal.Realtime.Collections {
 				}
 
 				public void Read(ReadStream stream, StreamContext context) {
-					// DictionaryKeys is only written out as a full state update. Delta updates are ignored.
+					// KeyVersionsModel is only written out as a full state update. Delta updates are ignored.
 
 					if (context.deltaUpdatesOnly) {
 						Debug.LogError("Dictionary received a delta update for a dictionary key. This is a bug! Ignoring.");
