@@ -111,11 +111,11 @@ static class Scenes
         connectMenu.Realtime = realtime;
 
         // Walls round the terrain's edge; their renderers are for debugging only.
-        var blockers = Obj("Blockers").AddComponent<Blockers>();
-        blockers.BlockersParent = blockers.transform;
+        var blockers = Obj("BlockersToggle").AddComponent<Blockers>();
+        blockers.BlockersParent = Obj("Blockers").transform;
         foreach (var (x, z) in new[] { (-50f, 0f), (50f, 0f), (0f, -50f), (0f, 50f) })
         {
-            var wall = Obj("Blocker", blockers.transform, x, 2, z);
+            var wall = Obj("Blocker", blockers.BlockersParent, x, 2, z);
             wall.AddComponent<BoxCollider>().size = x != 0 ? new Vector3(1, 4, 100) : new Vector3(100, 4, 1);
             wall.AddComponent<MeshRenderer>();
         }

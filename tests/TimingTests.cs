@@ -169,8 +169,15 @@ public class TimingTests
             runner.RunCoroutine(ctx[k]);
         }
         ctx[0].CancelAndCleanUp();
+        // A body that cancels itself before its first yield.
+        int early = 0;
+        var self = new Context();
+        IEnumerator Cancel() { self.CancelAndCleanUp(); while (true) { early++; yield return null; } }
+        self.Bind(Cancel());
+        runner.RunCoroutine(self);
         Engine.Step(0.02f);
         Assert.Equal(new[] { 1, 2 }, steps);
+        Assert.Equal((1, State.Cancelled), (early, self.state));
         UnityEngine.Object.Destroy(go);
         Engine.Step(0.02f);
         Assert.All(ctx, c => Assert.Equal(State.Cancelled, c.state));

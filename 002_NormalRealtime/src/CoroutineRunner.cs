@@ -210,6 +210,9 @@ namespace Normal.Realtime
 				// enumerator up to its first yield inside that call.
 				_state = State.Running;
 				_coroutine = _coroutineRunner.StartCoroutine(_coroutineEnumerator);
+
+				// A body that cancelled itself before its first yield had no Coroutine to stop yet.
+				if (_state == State.Cancelled) _coroutineRunner.StopCoroutine(_coroutine);
 			}
 
 			public void _OnDestroy()

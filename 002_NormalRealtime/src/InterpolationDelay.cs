@@ -51,7 +51,7 @@ namespace Normal.Realtime
 
         /// <summary>
         /// Example: with a send interval of 0.05 and 0.1 of measured latency, the target band is
-        /// [0.17, 0.21]. The first call snaps delay to the bottom of that band, within the 0.3 maximum.
+        /// [0.17, 0.21]. The first call snaps delay to the bottom of that band, within [0, 0.3].
         /// </summary>
         public void Adjust(double sent, double arrived, double sendInterval)
         {
@@ -65,7 +65,7 @@ namespace Normal.Realtime
             if (!_initialized)
             {
                 _initialized = true;
-                delay = Mathf.Min(minDelay, MAXIMUM_DELAY);
+                delay = Mathf.Clamp(minDelay, 0, MAXIMUM_DELAY);
                 basis = sent;
                 return;
             }
