@@ -125,6 +125,14 @@ public class TimingTests
         Assert.True(Quaternion.Dot(Quaternion.Euler(0, degrees, 0), r) > 0.9999f);
     }
 
+    [Fact]
+    public void RigidbodyFrameExtrapolatesItsTurnInRadiansPerSecond()
+    {
+        var frame = new RigidbodyPhysicsBodyFrame(Vector3.zero, Quaternion.identity, Vector3.one, Vector3.zero, new(0, Mathf.PI / 2, 0));
+        var r = RigidbodyPhysicsBodyFrame.Extrapolate(new TimelineEntry<RigidbodyPhysicsBodyFrame>(0, frame), 1).rotation;
+        Assert.True(Quaternion.Dot(Quaternion.Euler(0, 90, 0), r) > 0.9999f);
+    }
+
     static (CoroutineRunner, GameObject) Runner()
     {
         Engine.Reset();

@@ -50,10 +50,10 @@ namespace Normal.Realtime
             // Extrapolate the rotation by rotating around the angular velocity axis.
             var angularVelocityMagnitude = v.angularVelocity.magnitude;
             // Zero angular velocity gives a zero axis and a zero angle, and the rotation comes out
-            // unchanged. The AngleAxis angle is in degrees, so angularVelocity is treated as
-            // degrees per unit time here.
+            // unchanged. The AngleAxis angle is in degrees and angularVelocity in radians per
+            // second, so the angle is converted.
             var angularVelocityDirection = v.angularVelocity.normalized;
-            var angle = angularVelocityMagnitude * dt;
+            var angle = angularVelocityMagnitude * dt * Mathf.Rad2Deg;
             var rotation = Quaternion.AngleAxis(angle, angularVelocityDirection) * v.rotation;
             
             var scale = v.scale;
