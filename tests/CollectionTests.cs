@@ -93,6 +93,9 @@ public sealed class CollectionTests : IDisposable
         var one = new Item { value = 1 };
         a.set.Add(one);
         a.set.Add(new Item { value = 2 });
+        _rooms[0].Tick(1); // sends the adds; their answer is not read yet
+        Assert.True(a.set.Remove(one));
+        Assert.True(a.set.Add(one)); // put back before the server answers
         Pump(() => b.set.Count == 2);
         b.set.Add(new Item { value = 3 });
         Pump(() => a.set.Count == 3);
@@ -124,6 +127,9 @@ public sealed class CollectionTests : IDisposable
         a.dictionary.Add(11, new Item { value = 4 });
         a.dictionary[11] = new Item { value = 2 }; // in the same unsent batch
         Assert.Equal(2, a.dictionary[11].value);
+        _rooms[0].Tick(1); // sends the batch; its answer is not read yet
+        a.dictionary[10] = new Item { value = 5 };
+        Assert.Equal(5, a.dictionary[10].value);
         Pump(() => b.dictionary.ContainsKey(11));
         b.dictionary.Add(12, new Item { value = 3 });
         Pump(() => a.dictionary.ContainsKey(12));

@@ -169,13 +169,13 @@ namespace Normal.Realtime.Serialization
         }
 
         /// <summary>
-        /// The callback's return value is ignored for the local cache, so inflight entries are
-        /// always visited after it.
+        /// The callback returns true to stop the walk, on the local cache as on an inflight entry,
+        /// so the newest entry that mentions a key wins.
         /// </summary>
         public void IterateThroughCacheNewestFirst(Func<T,bool> operateOnEntry, bool inflightOnly = false)
         {
             // Check the local cache
-            if (!inflightOnly) operateOnEntry(_localCache);
+            if (!inflightOnly && operateOnEntry(_localCache)) return;
 
             // Check any inflight updates
             if (_inflightUpdates != null)

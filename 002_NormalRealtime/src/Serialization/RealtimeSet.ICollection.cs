@@ -51,9 +51,9 @@ namespace Normal.Realtime.Serialization
                     }
                     else if (update.operation == SetUpdate.Update.Operation.Remove)
                     {
-                        // A remove's key must already be in storage, or the indexer throws
-                        // KeyNotFoundException.
-                        uniqueValues.Remove(_storage[update.key]);
+                        // A remove carries its value, so it still applies when another client's
+                        // remove of the same key has already left storage.
+                        uniqueValues.Remove(update.value);
                     }
                 }
 

@@ -95,10 +95,13 @@ namespace Normal.Realtime.Serialization
                 {
                     foundInCache = true;
                     // The newest pending operation already adds the value, so adding again is a
-                    // duplicate.
+                    // duplicate, unless Remove flagged that add: then the flag is cleared and the
+                    // value is back.
                     if (declaredSuccess)
                     {
-                        wasSuccessfullyAdded = false;
+                        var update = entry.updates.Find(u => EqualityComparer<TValue>.Default.Equals(u.value, value));
+                        wasSuccessfullyAdded = update.shouldRemoveUpdateOnceConfirmed;
+                        update.shouldRemoveUpdateOnceConfirmed = false;
                     }
                     else
                     {
