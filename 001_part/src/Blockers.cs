@@ -1,12 +1,12 @@
 using UnityEngine;
 
 // ReSharper disable once CheckNamespace
+/// <summary>
+/// Scenery whose colliders carry a MeshRenderer; the renderers are hidden on Awake and can be
+/// shown for debugging.
+/// </summary>
 public class Blockers : MonoBehaviour
 {
-    /// <summary>
-    /// Scenery whose colliders carry a MeshRenderer; the renderers are hidden on Awake and can be
-    /// shown for debugging.
-    /// </summary>
     public Transform BlockersParent;
 
     private bool _areCollidersVisible;

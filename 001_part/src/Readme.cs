@@ -1,11 +1,11 @@
 using System;
 using UnityEngine;
 
+/// <summary>
+/// Data for a readme asset; each section may carry a heading, body text and an optional link.
+/// </summary>
 public class Readme : ScriptableObject
 {
-    /// <summary>
-    /// Data for a readme asset; each section may carry a heading, body text and an optional link.
-    /// </summary>
     public Texture2D icon;
     public string title;
     public Section[] sections;
