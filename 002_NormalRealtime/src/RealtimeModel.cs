@@ -180,9 +180,9 @@ namespace Normal.Realtime {
 				return;
 			// Lists can be empty after unsubscribing. Those have no room hook, so they are skipped
 			// here to keep attaching and detaching balanced.
-			foreach (var (e, l) in _callbacks) {
-				if (l.Count > 0) {
-					AttachModelEvent(room, e);
+			foreach (var (@event, list) in _callbacks) {
+				if (list.Count > 0) {
+					AttachModelEvent(room, @event);
 				}
 			}
 		}
@@ -190,9 +190,9 @@ namespace Normal.Realtime {
 		private void DetachAllCallbacks(Room room) {
 			if (room == null || _callbacks == null)
 				return;
-			foreach (var (e, l) in _callbacks) {
-				if (l.Count > 0) {
-					DetachModelEvent(room, e);
+			foreach (var (@event, list) in _callbacks) {
+				if (list.Count > 0) {
+					DetachModelEvent(room, @event);
 				}
 			}
 		}

@@ -172,16 +172,16 @@ namespace Normal.Realtime {
 
             // Interpolate...
             for (int i = 0; i < _buffer.count - 1; ++i) {
-                TimelineEntry<T> prev = _buffer[i];
-                TimelineEntry<T> next = _buffer[i+1];
+                TimelineEntry<T> newer = _buffer[i];
+                TimelineEntry<T> older = _buffer[i+1];
 
-                if (prev.time >= time && time >= next.time) {
+                if (newer.time >= time && time >= older.time) {
                     // Note: the order of param and '1.0 - param' is important here.
                     // This ensures that during standing still the first snapshot is always returned.
                     // Otherwise Lerp(A, B, 1-t) * x would be != Lerp(B, A, t) * x
-                    float t = (float)(time - next.time) / (float)(prev.time - next.time);
+                    float t = (float)(time - older.time) / (float)(newer.time - older.time);
 
-                    return _interpolator(next, prev, t);
+                    return _interpolator(older, newer, t);
                 }
             }
             

@@ -982,15 +982,15 @@ namespace Normal.Realtime.Collections {
 				// Each stored value is written under its key ID, which is never 0, so it cannot
 				// collide with the meta model.
 				foreach (var kvp in _storage) {
-					var key = kvp.Key;
+					var keyID = kvp.Key;
 					var value = kvp.Value;
 					if (value is ICollection collectionValue) {
 						// Collections need to write out their updates anyway
 
 						// Realtime Property -> StringKeyDictionary.Collection -> [key : TValue] -> TValue.Collection
-						length += WriteStream.WriteCollectionLength(key, collectionValue, context);
+						length += WriteStream.WriteCollectionLength(keyID, collectionValue, context);
 					} else {
-						length += WriteStream.WriteModelLength(key, value, context);
+						length += WriteStream.WriteModelLength(keyID, value, context);
 					}
 				}
 			}
@@ -1006,15 +1006,15 @@ namespace Normal.Realtime.Collections {
 
 			if (context.deltaUpdatesOnly) {
 				foreach (var kvp in _storage) {
-					var key = kvp.Key;
+					var keyID = kvp.Key;
 					var value = kvp.Value;
 					if (value is ICollection collectionValue) {
 						// Collections need to write out their updates anyway
 
 						// Realtime Property -> StringKeyDictionary.Collection -> [key : TValue] -> TValue.Collection
-						stream.WriteCollection(key, collectionValue, context);
+						stream.WriteCollection(keyID, collectionValue, context);
 					} else {
-						stream.WriteModel(key, value, context);
+						stream.WriteModel(keyID, value, context);
 					}
 				}
 			}

@@ -72,15 +72,15 @@ namespace Normal.Realtime.Serialization
         /// </summary>
         public uint ReadVarint32()
         {
-            int tmp = 0;
+            int currentByte = 0;
             int result = 0;
 
             for (int i = 0; i < 5; ++i)
             {
-                tmp = ReadByte();
-                result |= (tmp & 0x7F) << (i * 7);
+                currentByte = ReadByte();
+                result |= (currentByte & 0x7F) << (i * 7);
 
-                if (tmp < 0x80)
+                if (currentByte < 0x80)
                     return (uint) result;
             }
 

@@ -642,8 +642,8 @@ namespace Normal.Realtime.Serialization
                 return false;
             }, false);
             
-            foreach (var value in activeRecords) {
-                yield return value;
+            foreach (var record in activeRecords) {
+                yield return record;
             }
         }
 

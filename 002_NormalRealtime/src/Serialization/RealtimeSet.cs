@@ -90,14 +90,14 @@ namespace Normal.Realtime.Serialization
             // may have been overtaken by later local changes.
             _cache.IterateThroughCacheNewestFirst((entry) =>
             {
-                bool declaredSuccess = false;
-                if (entry.UpdateAddsOrRemovesValueFromSet(value, ref declaredSuccess))
+                bool cacheEntryWasSetToAddValue = false;
+                if (entry.UpdateAddsOrRemovesValueFromSet(value, ref cacheEntryWasSetToAddValue))
                 {
                     foundInCache = true;
                     // The newest pending operation already adds the value, so adding again is a
                     // duplicate, unless Remove flagged that add: then the flag is cleared and the
                     // value is back.
-                    if (declaredSuccess)
+                    if (cacheEntryWasSetToAddValue)
                     {
                         var update = entry.updates.Find(u => EqualityComparer<TValue>.Default.Equals(u.value, value));
                         wasSuccessfullyAdded = update.shouldRemoveUpdateOnceConfirmed;
