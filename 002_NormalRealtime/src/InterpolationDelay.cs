@@ -78,7 +78,7 @@ namespace Normal.Realtime
             // Tweak the delay
             if (_correctCounter >= 20)
             {
-                // Twenty in-band samples in a row bring the penalty back one step toward zero.
+                // Twenty in-band samples since the last step bring the penalty back one step toward zero.
                 if (_penaltyCounter < 0) _penaltyCounter++;
                 if (_penaltyCounter > 0) _penaltyCounter--;
                 _correctCounter = 0;

@@ -179,7 +179,7 @@ namespace Normal.Realtime
                                     {
                                         var serverAnswer = matcher.GetConnectToRoomRequestServerAnswer(request);
                                         // An empty answer is treated as an error here, so callers
-                                        // never pass an empty offer to Connect or to MediaClient.
+                                        // never pass an empty answer to Connect or to MediaClient.
                                         if (serverAnswer.Length <= 0)
                                         {
                                             throw new Exception("Received invalid server answer back from matcher.");

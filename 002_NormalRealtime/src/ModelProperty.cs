@@ -34,7 +34,7 @@ namespace Normal.Realtime {
 			}
 
 			// Example: header 1 byte + type ID 1 byte + length prefix 1 byte + 20-byte body gives
-			// 24. The exact sizes depend on the encoders.
+			// 23. The exact sizes depend on the encoders.
 			int propertyIDLength = WriteStream.LengthPropertyHeader(in _header);
 			int collectionTypeIDLength = _isCollectionModel ? WriteStream.LengthStructUInt(_collectionTypeID) : 0;
 			int modelLengthLength = WriteStream.LengthStructInt(length);

@@ -29,7 +29,7 @@ namespace Normal.Realtime {
 
         private readonly Timeline<RigidbodyPhysicsBodyFrame> _physicsBodyTimeline = new Timeline<RigidbodyPhysicsBodyFrame>(new TimelineInterpolator<RigidbodyPhysicsBodyFrame>(RigidbodyPhysicsBodyFrame.Interpolate), new TimelineExtrapolator<RigidbodyPhysicsBodyFrame>(RigidbodyPhysicsBodyFrame.Extrapolate));
         private readonly Timeline<RigidbodyPhysicsStateFrame> _physicsStateTimeline = new Timeline<RigidbodyPhysicsStateFrame>();
-        private readonly InterpolationDelay _delay = new InterpolationDelay(0.005f, 0.005f);  // Normally the frame duration is too small, so we add a fixed padding.
+        private readonly InterpolationDelay _delay = new InterpolationDelay(0.005f, 0.005f);
 
         private Vector3 _velocityPrevWrite = Vector3.zero;
         private Vector3 _angularVelocityPrevWrite = Vector3.zero;

@@ -1,6 +1,6 @@
 namespace Normal.Realtime {
     
-    // Updates the transform every Update cycle to ensure that the transform is always synchronized.
+    // Snaps the transform to the model when remote data is read and writes the transform into the model before each write, without interpolation.
     internal class RealtimeTransformSnapping : IRealtimeTransformStrategy {
         private readonly RealtimeTransform _component;
         

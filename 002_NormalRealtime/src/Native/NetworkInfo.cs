@@ -1,11 +1,11 @@
 namespace Normal.Realtime.Native
 {
+    /// <summary>
+    /// These are link statistics copied out of the native layer. The counters are ulong, so
+    /// they will not wrap during a session.
+    /// </summary>
     public struct NetworkInfo
     {
-        /// <summary>
-        /// These are link statistics copied out of the native layer. The counters are ulong, so
-        /// they will not wrap during a session.
-        /// </summary>
         public float roundTripTime;
         public float percentOfPacketsLost;
         public float sentBandwidth;

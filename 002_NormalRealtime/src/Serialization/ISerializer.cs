@@ -9,7 +9,7 @@ namespace Normal.Realtime.Serialization
 
 	// A serializable struct or other type. Represents logic for converting a type into and out of
 	// a flat array of bytes that can be transferred over the network. Usually used through the
-	// Property<T> class for convenience.
+	// PropertySerializer<T> struct for convenience.
 	public interface ISerializer<T> : ISerializer
 	{
 		/// <summary>

@@ -55,7 +55,7 @@ namespace Normal.Realtime.Serialization
 
         /// <summary>
         /// The base gets no properties, because the set serializes its own contents through the
-        /// overrides below.
+        /// overrides in its IStreamWriter and IStreamReader parts.
         /// </summary>
         public RealtimeSet() : base(null, null)
         {
